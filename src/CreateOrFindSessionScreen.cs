@@ -196,7 +196,7 @@ namespace BidWhist
         NetworkSessionProperties DefineSessionSearchProp()
         {
             NetworkSessionProperties sessionProperties = new NetworkSessionProperties();
-            sessionProperties[(int)TournamentProperty.TourType] = 0; // looking for non tournament sessions - this is for back compatibility
+            sessionProperties[(int)SessionProp.GameMode] = 0; // looking for non tournament sessions - this is for back compatibility
 
             return sessionProperties;
         }

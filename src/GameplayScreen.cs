@@ -217,7 +217,7 @@ namespace BidWhist
         /// Leaves the network session.
         private void OnQuitSession(object sender, PlayerIndexEventArgs e)
         {
-            NetworkSessionComponent.LeaveSession(ScreenManager, OnLeavingSession, e.PlayerIndex);
+            NetworkSessionComponent.LeaveSession(ScreenManager, OnLeavingSession, e.PlayerIndex, true);
         }
 
         /// Ends the running game so the session goes back to the lobby.

@@ -65,6 +65,6 @@ namespace BidWhist
             return new GamerInfo(Gamertag, 0, 0, 0, 0, 0, 0);
         }
 
-        static ArrayR<GamerInfo> gamersInfo = new ArrayR<GamerInfo>(capacity: 64);
+        static ArrayR<GamerInfo> gamersInfo = new ArrayR<GamerInfo>(0, 64);
     }
 }

@@ -448,7 +448,7 @@ namespace BidWhist
         /// </summary>
         public override void Draw(MenuScreen screen, bool isSelected, GameTime gameTime)
         {
-            Color myColor = isSelected ? SelectedEntryColor : EntryColor;
+            Color myColor = isSelected ? GameScreen.SelectedEntryColor : GameScreen.EntryColor;
             myColor *= screen.TransitionAlpha;
 
             ScreenManager screenManager = screen.ScreenManager;
@@ -457,8 +457,8 @@ namespace BidWhist
 
             // Draw the background rectangle.
             Texture2D myTexture = AssetsLibrary.GetTexture(AssetsLibrary.Textures.MenuButtons);
-            spriteBatch.Draw(myTexture, position, GamerEntryRct, myColor, 0,
-                            GamerEntryOrigin, new Vector2(1, 1.4f), SpriteEffects.None, 0);
+            spriteBatch.Draw(myTexture, position, GameScreen.GamerEntryRct, myColor, 0,
+                            GameScreen.GamerEntryOrigin, new Vector2(1, 1.4f), SpriteEffects.None, 0);
 
             Vector2 p = new Vector2(position.X, position.Y);
             // The entry is centred on position and 500 px wide, so the left edge is at -250 and

@@ -275,7 +275,7 @@ namespace BidWhist
 				// only when it is strictly longer, so on ties the higher suit index wins. NumAces
 				// counts a suit when its lowest-sorted card is the Ace. Suit Spades itself is
 				// never checked for an ace, because the loop starts one below it.
-				int idxMaxSuit = (int)CardSuit.Spades;
+				int idxMaxSuit = (int)CardSuit.Spade;
 				BiggestSuit = (CardSuit)idxMaxSuit;
 				for (int iSuit = idxMaxSuit - 1; iSuit >= 0; iSuit--) {
 					int numInSuit = Lists[iSuit].Count;
@@ -1384,7 +1384,7 @@ namespace BidWhist
 
 			foreach (Card card in selectedCards) {
 				player.RemoveCard(card, mustAnimateHV);
-				kittyOrSpread.AddCard(card);
+				kittyOrSpread.AddCard(card, false);
 			}
 
 			if (send) {
@@ -1492,7 +1492,7 @@ namespace BidWhist
 
 						} else {
 							Card card = stockDeck.DealCard();
-							kittyOrSpread.AddCard(card);
+							kittyOrSpread.AddCard(card, false);
 							tempNextPlayerIdx = 0;
 						}
 					}
@@ -2580,7 +2580,7 @@ namespace BidWhist
 			foreach (Card iCard in renderCards) {
 				Card card = iCard;
 				if (card.IndexRender <= 0) break;
-				if (card != selCard) card.SendToDraw(dynRenderer); else card.SendToDraw(dynRenderer, dt);
+				if (card != selCard) card.SendToDraw(dynRenderer, -1); else card.SendToDraw(dynRenderer, dt);
 			}
 			dynRenderer.Draw(ga, AssetsLibrary.Textures.Cards);
 

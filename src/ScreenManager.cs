@@ -415,7 +415,7 @@ namespace BidWhist
             Useful.EndSpriteDraw(this);
         }
 
-        public void ReturnToMainMenu(GameScreen messageBox)
+        public void ReturnToMainMenu(GameScreen messageBox = null)
         {
             // A message box, when given, is loaded last and so sits on top of the main menu.
             if (messageBox == null)

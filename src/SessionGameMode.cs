@@ -31,3 +31,15 @@ namespace BidWhist {
 		Exclusive			// Only users which got an invite may show up
 	}
 }
+
+namespace BidWhist {
+	// Implements what slot 0 of a session's properties says it holds; a plain session leaves 0 there.
+	internal static class NetworkSessionMenu {
+		internal enum NowPlaying {
+			Session,			// Plain session (slot 0 is 0)
+			TournamentLobby,	// Lobby session of a tournament
+			TournamentGame,		// Lobby session of a tournament whose games are playing
+			TournamentGameRoom	// Game-room session of a tournament
+		}
+	}
+}

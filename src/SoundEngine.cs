@@ -42,7 +42,7 @@ namespace BidWhist
             SoundEffect.MasterVolume = 0.5f;         
             MediaPlayer.Volume = 0.1f;
 
-            sfxInstances = new ArrayR<SfxInst>(capacity: 16);
+            sfxInstances = new ArrayR<SfxInst>(0, 16);
         }
 
         //------------------------------------------------------------------

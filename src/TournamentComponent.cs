@@ -163,7 +163,7 @@ namespace BidWhist
             NetworkSessionProperties sessionProperties = networkSession.SessionProperties;
             // Sessions created without this property give null here and are treated as
             // non-tournament.
-            int? tourId = sessionProperties[(int)TournamentProperty.TourId];
+            int? tourId = sessionProperties[(int)SessionProp.TournamentId];
 
             // are we the first to join this tournament
             if (tourId != null)

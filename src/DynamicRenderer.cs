@@ -33,7 +33,8 @@ namespace BidWhist
         public DynamicRenderer(IGraphicsAccess ga)
         {
             vb = new DynamicVertexBuffer(ga.GraphicsDevice, typeof(VertexPositionColorTexture), NumVertices, BufferUsage.WriteOnly);
-            ib = new DynamicIndexBuffer(ga.GraphicsDevice, typeof(ushort), NumIndices, BufferUsage.WriteOnly);
+            // MonoGame cannot size an index type given as typeof(ushort) on .NET 10; 16-bit elements are the same.
+            ib = new DynamicIndexBuffer(ga.GraphicsDevice, IndexElementSize.SixteenBits, NumIndices, BufferUsage.WriteOnly);
 
             effect = new BasicEffect(ga.GraphicsDevice);
             effect.LightingEnabled = false;

@@ -13,7 +13,13 @@ namespace BidWhist.Tests
     {
         public readonly BidWhistGame Game = new BidWhistGame();
 
-        public GameHost() { Game.RunOneFrame(); }
+        public GameHost()
+        {
+            // Disposing a game clears MonoGame's reader table, where the video stand-in registers
+            // once per process.
+            Microsoft.Xna.Framework.Media.VideoReader.Register();
+            Game.RunOneFrame();
+        }
 
         public ScreenManager Screens { get { return Game.Components.OfType<ScreenManager>().Single(); } }
 

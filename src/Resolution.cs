@@ -59,8 +59,7 @@ namespace BidWhist
 
             Resolution.width = width;
             Resolution.height = height;
-            // The fullScreen argument is not stored; full screen is always requested.
-            Resolution.fullScreen = true;
+            Resolution.fullScreen = fullScreen;
             ApplyResolution();
         }
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]

@@ -1,0 +1,129 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+namespace BidWhist.Tests
+{
+    public class OptionsAndHelpTests
+    {
+        static InputState Press(Keys key)
+        {
+            InputState input = new InputState();
+            input.CurrentKeyboardStates[0] = new KeyboardState(key);
+            return input;
+        }
+
+        /// <summary>Runs the test with the player's own settings file put back afterwards.</summary>
+        static void KeepingSettings(Action test)
+        {
+            string name = BidWhistGame.BidWhistSettingsFileName;
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                byte[] saved = null;
+                if (store.FileExists(name))
+                    using (Stream s = store.OpenFile(name, FileMode.Open)) { saved = new byte[s.Length]; s.ReadExactly(saved); }
+                try { test(); }
+                finally
+                {
+                    if (saved == null) store.DeleteFile(name);
+                    else using (Stream s = store.OpenFile(name, FileMode.Create)) s.Write(saved);
+                }
+            }
+        }
+
+        [Fact]
+        public void AVolumeSetInOptionsComesBackOnTheNextLoad()
+        {
+            KeepingSettings(() =>
+            {
+                using (GameHost host = new GameHost())
+                {
+                    Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
+                    LoadingScreen.Load(host.Screens, false, PlayerIndex.One, new OptionsBackgroundScreen(), new OptionsScreen());
+                    Assert.True(host.RunUntil(() => host.Top<OptionsScreen>() != null, 10));
+
+                    float before = SoundEngine.SoundVolume;
+                    host.Top<OptionsScreen>().HandleInput(Press(Keys.Left));
+                    Assert.Equal(before - 0.1f, SoundEngine.SoundVolume, 3);
+                    host.Top<OptionsScreen>().HandleInput(Press(Keys.Escape));   // Back saves
+
+                    SoundEngine.SoundVolume = 1;
+                    Assert.False(host.Game.LoadSettings(BidWhistGame.BidWhistSettingsFileName));
+                    Assert.Equal(before - 0.1f, SoundEngine.SoundVolume, 3);
+                    Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 10));
+                }
+            });
+        }
+
+        [Fact]
+        public void TheSettingsFileHoldsSoundMusicThenViewport()
+        {
+            KeepingSettings(() =>
+            {
+                using (GameHost host = new GameHost())
+                {
+                    SoundEngine.SoundVolume = 0.3f;
+                    SoundEngine.MusicVolume = 0.6f;
+                    Resolution.InterpolationFactor = 0.9f;
+                    host.Game.SaveSettings(BidWhistGame.BidWhistSettingsFileName);
+
+                    using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                    using (BinaryReader reader = new BinaryReader(store.OpenFile(BidWhistGame.BidWhistSettingsFileName, FileMode.Open)))
+                    {
+                        Assert.Equal(0.3f, reader.ReadSingle());
+                        Assert.Equal(0.6f, reader.ReadSingle());
+                        Assert.Equal(0.9f, reader.ReadSingle());
+                    }
+                    Resolution.InterpolationFactor = 0;
+                }
+            });
+        }
+
+        [Fact]
+        public void TheFirstRunScreenIsOfferedOnlyWithoutASettingsFile()
+        {
+            KeepingSettings(() =>
+            {
+                using (GameHost host = new GameHost())
+                {
+                    using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                        if (store.FileExists(BidWhistGame.BidWhistSettingsFileName))
+                            store.DeleteFile(BidWhistGame.BidWhistSettingsFileName);
+                    Assert.True(host.Game.LoadSettings(BidWhistGame.BidWhistSettingsFileName));
+
+                    host.Game.SaveSettings(BidWhistGame.BidWhistSettingsFileName);
+                    AdjustViewportScreen.SetShowFirstTime(host.Game.LoadSettings(BidWhistGame.BidWhistSettingsFileName));
+                    Assert.False(AdjustViewportScreen.GetShowFirstTime());
+                }
+            });
+        }
+
+        [Fact]
+        public void AHelpTopicsSlideshowMovesOn()
+        {
+            using (GameHost host = new GameHost())
+            {
+                Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
+                LoadingScreen.Load(host.Screens, false, PlayerIndex.One, new BackgroundScreen(), new HelpScreen());
+                Assert.True(host.RunUntil(() => host.Top<HelpScreen>() != null, 10));
+
+                object topics = typeof(HelpScreen).GetField("topics", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Top<HelpScreen>());
+                object controls = ((Array)topics).GetValue(0);
+                Slideshow slideshow = (Slideshow)controls.GetType().GetField("Slideshow").GetValue(controls);
+                FieldInfo slide = typeof(Slideshow).GetField("crtSlideIdx", BindingFlags.NonPublic | BindingFlags.Instance);
+
+                // The first slide stays 2 seconds, then the next comes by itself.
+                Assert.True(host.RunUntil(() => (int)slide.GetValue(slideshow) == 1, 6));
+                // Y stops it there; D (next) goes on from the last slide to the first.
+                host.Top<HelpScreen>().HandleInput(Press(Keys.Y));
+                Assert.False(host.RunUntil(() => (int)slide.GetValue(slideshow) != 1, 4));
+                host.Top<HelpScreen>().HandleInput(Press(Keys.D));
+                Assert.True(host.RunUntil(() => (int)slide.GetValue(slideshow) == 0, 3));
+            }
+        }
+    }
+}

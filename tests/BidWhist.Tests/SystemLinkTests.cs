@@ -1,0 +1,214 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Net;
+using Xunit;
+
+namespace BidWhist.Tests
+{
+    /// <summary>The game as host, and a second copy's session joined over loopback in the test.</summary>
+    public class SystemLinkTests
+    {
+        static InputState Press(Keys key)
+        {
+            InputState input = new InputState();
+            input.CurrentKeyboardStates[0] = new KeyboardState(key);
+            return input;
+        }
+
+        static object Field(object owner, string name)
+        {
+            Type type = owner.GetType();
+            while (type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance) == null)
+                type = type.BaseType;
+            return type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        /// <summary>Waits for an async operation, running the host's frames meanwhile.</summary>
+        static T Finish<T>(GameHost host, IAsyncResult result, Func<IAsyncResult, T> end)
+        {
+            Assert.True(host.RunUntil(() => result.IsCompleted, 20));
+            return end(result);
+        }
+
+        /// <summary>The host game in its lobby after Create session, as the menus take it there.</summary>
+        static LobbyScreen CreateSession(GameHost host)
+        {
+            Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
+            LoadingScreen.Load(host.Screens, false, PlayerIndex.One, new LobbyBackgroundScreen(),
+                new CreateOrFindSessionScreen(NetworkSessionType.SystemLink));
+            Assert.True(host.RunUntil(() => host.Top<CreateOrFindSessionScreen>() != null, 10));
+            host.Top<CreateOrFindSessionScreen>().HandleInput(Press(Keys.Enter));
+            Assert.True(host.RunUntil(() => host.Top<LobbyScreen>() != null, 20));
+            return host.Top<LobbyScreen>();
+        }
+
+        static NetworkSession Join(GameHost host)
+        {
+            NetworkSessionProperties search = new NetworkSessionProperties();
+            search[(int)SessionProp.GameMode] = 0;
+            AvailableNetworkSessionCollection found = Finish(host,
+                NetworkSession.BeginFind(NetworkSessionType.SystemLink, Gamer.SignedInGamers, search, null, null), NetworkSession.EndFind);
+            Assert.Equal(1, found.Count);
+            NetworkSession session = Finish(host, NetworkSession.BeginJoin(found[0], null, null), NetworkSession.EndJoin);
+            host.Game.RunOneFrame();
+            session.Update();
+            return session;
+        }
+
+        static NetworkSession HostSession(GameHost host)
+        {
+            return (NetworkSession)host.Game.Services.GetService(typeof(NetworkSession));
+        }
+
+        [Fact]
+        public void BothReadyInTheLobbyStartsTheGame()
+        {
+            using (GameHost host = new GameHost())
+            {
+                LobbyScreen lobby = CreateSession(host);
+                using (NetworkSession client = Join(host))
+                {
+                    Assert.Equal(2, HostSession(host).AllGamers.Count);
+                    Assert.Equal(2, client.AllGamers.Count);
+                    Assert.True(client.Host.IsHost && !client.Host.IsLocal);
+
+                    client.LocalGamers[0].IsReady = true;
+                    lobby.HandleInput(Press(Keys.Enter));
+                    Assert.True(host.RunUntil(() => host.Top<GameplayScreen>() != null, 10));
+                    client.Update();
+                    Assert.Equal(NetworkSessionState.Playing, client.SessionState);
+                }
+            }
+        }
+
+        [Fact]
+        public void ANetworkRoundEndsTheSameOnBothCopies()
+        {
+            using (GameHost host = new GameHost())
+            {
+                CreateSession(host);
+                using (NetworkSession client = Join(host))
+                {
+                    HostSession(host).StartGame();
+                    Assert.True(host.RunUntil(() => host.Top<GameplayScreen>() != null, 10));
+                    client.Update();
+                    GameplayScreen gameplay = host.Top<GameplayScreen>();
+                    PlayTable hostTable = (PlayTable)Field(gameplay, "playTable");
+                    PlayTable clientTable = new PlayTable(host.Screens, client, PlayerIndex.One);
+                    clientTable.PrepareStartGame();
+
+                    TimeSpan step = TimeSpan.FromSeconds(0.25), total = TimeSpan.Zero;
+                    for (int i = 0; i < 40000 && !(RoundOver(hostTable) && RoundOver(clientTable)); i++)
+                    {
+                        total += step;
+                        HostSession(host).Update();
+                        if (!RoundOver(hostTable)) gameplay.Update(new GameTime(total, step), false, false);
+                        client.Update();
+                        if (!RoundOver(clientTable)) clientTable.Update(0.25f);
+                        System.Threading.Thread.Sleep(1);
+                    }
+
+                    Assert.True(RoundOver(hostTable) && RoundOver(clientTable));
+                    Assert.Equal(Scores(hostTable), Scores(clientTable));
+                    clientTable.Dispose();
+                }
+            }
+        }
+
+        static bool RoundOver(PlayTable table) { return Field(table, "state").ToString() == "RoundOver"; }
+
+        static string Scores(PlayTable table)
+        {
+            ArrayR<Player> players = (ArrayR<Player>)Field(table, "players");
+            return string.Join(",", players.Select(p => p.Gamertag + ":" + p.NumBooksWon + "/" + p.TeamScore));
+        }
+
+        [Fact]
+        public void AGamerLeavingMidRoundHandsItsSeatToTheAI()
+        {
+            using (GameHost host = new GameHost())
+            {
+                CreateSession(host);
+                NetworkSession client = Join(host);
+                HostSession(host).StartGame();
+                Assert.True(host.RunUntil(() => host.Top<GameplayScreen>() != null, 10));
+                PlayTable hostTable = (PlayTable)Field(host.Top<GameplayScreen>(), "playTable");
+                PlayTable clientTable = new PlayTable(host.Screens, client, PlayerIndex.One);
+                clientTable.PrepareStartGame();
+                Assert.True(host.RunUntil(() => { client.Update(); clientTable.Update(0.02f); return Field(hostTable, "state").ToString() == "Playing"; }, 20));
+
+                ArrayR<Player> players = (ArrayR<Player>)Field(hostTable, "players");
+                Player seat = players.First(p => p.Gamer != null && !p.Gamer.IsLocal);
+                clientTable.Dispose();
+                client.Dispose();
+
+                Assert.True(host.RunUntil(() => seat.Abandoned, 10));
+                Assert.Equal(Resources.AISubstitute, seat.Gamertag);
+                Assert.Equal(1, HostSession(host).AllGamers.Count);
+            }
+        }
+
+        [Fact]
+        public void RemovedLeftAndEndedSessionsSayWhy()
+        {
+            using (GameHost host = new GameHost())
+            {
+                CreateSession(host);
+                using (NetworkSession client = Join(host))
+                {
+                    NetworkSessionEndReason? reason = null;
+                    client.SessionEnded += (s, e) => reason = e.EndReason;
+
+                    // As LobbyScreen does once the host confirms (it finds the gamer by its tag, which
+                    // both sessions of this one process share).
+                    HostSession(host).AllGamers.First(g => !g.IsLocal).Machine.RemoveFromSession();
+
+                    Assert.True(host.RunUntil(() => { client.Update(); return reason != null; }, 10));
+                    Assert.Equal(NetworkSessionEndReason.RemovedByHost, reason);
+                    Assert.Equal(NetworkSessionState.Ended, client.SessionState);
+                    Assert.True(host.RunUntil(() => HostSession(host).AllGamers.Count == 1, 5));
+                }
+
+                using (NetworkSession client = Join(host))
+                {
+                    NetworkSessionEndReason? reason = null;
+                    client.SessionEnded += (s, e) => reason = e.EndReason;
+                    HostSession(host).Dispose();
+                    Assert.True(host.RunUntil(() => { client.Update(); return reason != null; }, 10));
+                    Assert.Equal(NetworkSessionEndReason.HostEndedSession, reason);
+                }
+            }
+        }
+
+        [Fact]
+        public void JoinErrorsAreRefusedAndShownByTheirCause()
+        {
+            using (GameHost host = new GameHost())
+            {
+                CreateSession(host);
+                NetworkSessionProperties any = new NetworkSessionProperties();
+                AvailableNetworkSession available = Finish(host,
+                    NetworkSession.BeginFind(NetworkSessionType.SystemLink, Gamer.SignedInGamers, any, null, null), NetworkSession.EndFind)[0];
+
+                HostSession(host).StartGame();
+                NetworkSessionJoinException error = Assert.Throws<NetworkSessionJoinException>(() =>
+                    Finish(host, NetworkSession.BeginJoin(available, null, null), NetworkSession.EndJoin));
+                Assert.Equal(NetworkSessionJoinError.SessionNotJoinable, error.JoinError);
+                Assert.Equal(Resources.ErrorSessionNotJoinable, Field(new NetworkErrorScreen(error), "message"));
+
+                // A playing session is not listed by a search either, and a gone one is not found.
+                Assert.Equal(0, Finish(host, NetworkSession.BeginFind(NetworkSessionType.SystemLink, Gamer.SignedInGamers, any, null, null), NetworkSession.EndFind).Count);
+                HostSession(host).Dispose();
+                error = Assert.Throws<NetworkSessionJoinException>(() =>
+                    Finish(host, NetworkSession.BeginJoin(available, null, null), NetworkSession.EndJoin));
+                Assert.Equal(NetworkSessionJoinError.SessionNotFound, error.JoinError);
+                Assert.Equal(Resources.ErrorSessionFull,
+                    Field(new NetworkErrorScreen(new NetworkSessionJoinException(NetworkSessionJoinError.SessionFull)), "message"));
+            }
+        }
+    }
+}

@@ -1,8 +1,8 @@
 // Stand-in for XNA's Microsoft.Xna.Framework.GamerServices, the sign-in service and Guide that
 // MonoGame lacks. One profile is signed in at PlayerIndex.One; its gamertag is the setting
-// BIDWHIST_GAMERTAG, else the user's name. Nothing is bought here, so Guide.IsTrialMode stays true
-// unless a test calls Guide.SimulateTrialMode. Begin* calls finish in GamerServicesComponent.Update,
-// on the game thread.
+// BIDWHIST_GAMERTAG, else the user's name; it is on LIVE unless BIDWHIST_LIVE is 0. Nothing is
+// bought here, so Guide.IsTrialMode stays true unless a test calls Guide.SimulateTrialMode.
+// Begin* calls finish in GamerServicesComponent.Update, on the game thread.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -101,7 +101,8 @@ namespace Microsoft.Xna.Framework.GamerServices
         }
 
         public PlayerIndex PlayerIndex { get; private set; }
-        public bool IsSignedInToLive { get { return true; } }
+        /// <summary>The setting BIDWHIST_LIVE=0 keeps the profile off LIVE, as an offline profile.</summary>
+        public bool IsSignedInToLive { get { return Environment.GetEnvironmentVariable("BIDWHIST_LIVE") != "0"; } }
         public bool IsGuest { get { return false; } }
         public GamerPrivileges Privileges { get; private set; }
     }

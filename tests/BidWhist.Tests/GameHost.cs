@@ -13,6 +13,12 @@ namespace BidWhist.Tests
     {
         public readonly BidWhistGame Game = new BidWhistGame();
 
+        static GameHost()
+        {
+            // Sessions of the tests' own, apart from any copy of the game running here.
+            Environment.SetEnvironmentVariable("BIDWHIST_NET_PORT", "31700");
+        }
+
         public GameHost()
         {
             // Disposing a game clears MonoGame's reader table, where the video stand-in registers

@@ -1,5 +1,9 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Net;
 using BidWhist;
 using Microsoft.Xna.Framework;
 using Xunit;
@@ -41,6 +45,17 @@ namespace BidWhist.Tests
                 Game.RunOneFrame();
             }
             return true;
+        }
+
+        /// <summary>Joins as another gamer, as a second copy of the game would: every session of this
+        /// one process has the same profile otherwise.</summary>
+        public NetworkSession JoinAs(AvailableNetworkSession available, string gamertag)
+        {
+            MethodInfo join = typeof(NetworkSession).GetMethod("Join", BindingFlags.NonPublic | BindingFlags.Static);
+            Task<NetworkSession> joining = Task.Run(() =>
+                (NetworkSession)join.Invoke(null, new object[] { available, new SignedInGamer(gamertag, PlayerIndex.Two) }));
+            Assert.True(RunUntil(() => joining.IsCompleted, 20));
+            return joining.Result;
         }
 
         public void Dispose() { Game.Dispose(); }

@@ -46,14 +46,15 @@ namespace BidWhist.Tests
             return host.Top<LobbyScreen>();
         }
 
-        static NetworkSession Join(GameHost host)
+        static NetworkSession Join(GameHost host, string gamertag = null)
         {
             NetworkSessionProperties search = new NetworkSessionProperties();
             search[(int)SessionProp.GameMode] = 0;
             AvailableNetworkSessionCollection found = Finish(host,
                 NetworkSession.BeginFind(NetworkSessionType.SystemLink, Gamer.SignedInGamers, search, null, null), NetworkSession.EndFind);
             Assert.Equal(1, found.Count);
-            NetworkSession session = Finish(host, NetworkSession.BeginJoin(found[0], null, null), NetworkSession.EndJoin);
+            NetworkSession session = gamertag == null ? Finish(host, NetworkSession.BeginJoin(found[0], null, null), NetworkSession.EndJoin)
+                : host.JoinAs(found[0], gamertag);
             host.Game.RunOneFrame();
             session.Update();
             return session;
@@ -157,15 +158,17 @@ namespace BidWhist.Tests
         {
             using (GameHost host = new GameHost())
             {
-                CreateSession(host);
-                using (NetworkSession client = Join(host))
+                LobbyScreen lobby = CreateSession(host);
+                using (NetworkSession client = Join(host, "Bob"))
                 {
                     NetworkSessionEndReason? reason = null;
                     client.SessionEnded += (s, e) => reason = e.EndReason;
 
-                    // As LobbyScreen does once the host confirms (it finds the gamer by its tag, which
-                    // both sessions of this one process share).
-                    HostSession(host).AllGamers.First(g => !g.IsLocal).Machine.RemoveFromSession();
+                    // The host highlights the other gamer and confirms its removal.
+                    lobby.HandleInput(Press(Keys.Down));
+                    lobby.HandleInput(Press(Keys.Enter));
+                    Assert.True(host.RunUntil(() => host.Top<MessageBoxScreen>() != null, 5));
+                    host.Top<MessageBoxScreen>().HandleInput(Press(Keys.Enter));
 
                     Assert.True(host.RunUntil(() => { client.Update(); return reason != null; }, 10));
                     Assert.Equal(NetworkSessionEndReason.RemovedByHost, reason);

@@ -115,6 +115,18 @@ namespace BidWhist.Tests
 
                     Assert.True(RoundOver(hostTable) && RoundOver(clientTable));
                     Assert.Equal(Scores(hostTable), Scores(clientTable));
+
+                    // Voice settings, from the pause menu: muting the other gamer is sent to it.
+                    host.Screens.AddScreen(new VoiceSettingsScreen(HostSession(host), hostTable.GetMutedGamer, hostTable.MuteGamer), PlayerIndex.One);
+                    host.Top<VoiceSettingsScreen>().HandleInput(Press(Keys.Enter));
+                    bool mutedByHim = false, mutedByMe;
+                    Assert.True(host.RunUntil(() =>
+                    {
+                        client.Update();
+                        clientTable.Update(0.02f);
+                        clientTable.GetMutedGamer(client.Host.Id, out mutedByHim, out mutedByMe);
+                        return mutedByHim;
+                    }, 5));
                     clientTable.Dispose();
                 }
             }

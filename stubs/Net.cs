@@ -210,7 +210,7 @@ namespace Microsoft.Xna.Framework.Net
 
     public class LocalNetworkGamer : NetworkGamer
     {
-        readonly Queue<KeyValuePair<byte, byte[]>> inbox = new Queue<KeyValuePair<byte, byte[]>>();
+        readonly Queue<KeyValuePair<NetworkGamer, byte[]>> inbox = new Queue<KeyValuePair<NetworkGamer, byte[]>>();
         readonly Dictionary<byte, bool> sendVoice = new Dictionary<byte, bool>();
 
         internal LocalNetworkGamer(NetworkSession session, byte id, SignedInGamer signedInGamer)
@@ -229,9 +229,9 @@ namespace Microsoft.Xna.Framework.Net
             Session.SendReady(this);
         }
 
-        internal void Deliver(byte senderId, byte[] data)
+        internal void Deliver(NetworkGamer sender, byte[] data)
         {
-            inbox.Enqueue(new KeyValuePair<byte, byte[]>(senderId, data));
+            inbox.Enqueue(new KeyValuePair<NetworkGamer, byte[]>(sender, data));
         }
 
         /// <summary>To every gamer in the session, this one included.</summary>
@@ -245,12 +245,13 @@ namespace Microsoft.Xna.Framework.Net
             Session.SendData(Id, recipient.Id, data.TakeData());
         }
 
-        /// <summary>Loads one packet into the reader; the sender is null once it has left.</summary>
+        /// <summary>Loads one packet into the reader. The sender is the gamer that sent it, null only
+        /// when it had left before its packet arrived.</summary>
         public int ReceiveData(PacketReader data, out NetworkGamer sender)
         {
-            KeyValuePair<byte, byte[]> packet = inbox.Dequeue();
+            KeyValuePair<NetworkGamer, byte[]> packet = inbox.Dequeue();
             data.Load(packet.Value);
-            sender = Session.FindGamerById(packet.Key);
+            sender = packet.Key;
             return packet.Value.Length;
         }
 
@@ -670,7 +671,7 @@ namespace Microsoft.Xna.Framework.Net
                 if (recipientId != Everyone && recipientId != gamer.Id)
                     continue;
                 LocalNetworkGamer local = gamer as LocalNetworkGamer;
-                if (local != null) local.Deliver(senderId, data);
+                if (local != null) local.Deliver(FindGamerById(senderId), data);
                 else gamer.Machine.Link.Send(message);
             }
         }
@@ -826,7 +827,7 @@ namespace Microsoft.Xna.Framework.Net
                     reader.ReadByte();
                     byte[] data = reader.ReadBytes(message.Length - 3);
                     foreach (LocalNetworkGamer local in localGamers)
-                        local.Deliver(senderId, data);
+                        local.Deliver(FindGamerById(senderId), data);
                     break;
 
                 case Message.Removed:

@@ -58,6 +58,23 @@ namespace BidWhist.Tests
             return joining.Result;
         }
 
+        /// <summary>Input with the key down this frame and up the frame before.</summary>
+        public static InputState Press(Microsoft.Xna.Framework.Input.Keys key)
+        {
+            InputState input = new InputState();
+            input.CurrentKeyboardStates[0] = new Microsoft.Xna.Framework.Input.KeyboardState(key);
+            return input;
+        }
+
+        /// <summary>A private field of the object or of a class it derives from.</summary>
+        public static object Field(object owner, string name)
+        {
+            Type type = owner.GetType();
+            while (type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance) == null)
+                type = type.BaseType;
+            return type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
         public void Dispose() { Game.Dispose(); }
     }
 }

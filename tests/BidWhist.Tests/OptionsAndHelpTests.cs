@@ -10,13 +10,6 @@ namespace BidWhist.Tests
 {
     public class OptionsAndHelpTests
     {
-        static InputState Press(Keys key)
-        {
-            InputState input = new InputState();
-            input.CurrentKeyboardStates[0] = new KeyboardState(key);
-            return input;
-        }
-
         /// <summary>Runs the test with the player's own settings file put back afterwards.</summary>
         static void KeepingSettings(Action test)
         {
@@ -47,9 +40,9 @@ namespace BidWhist.Tests
                     Assert.True(host.RunUntil(() => host.Top<OptionsScreen>() != null, 10));
 
                     float before = SoundEngine.SoundVolume;
-                    host.Top<OptionsScreen>().HandleInput(Press(Keys.Left));
+                    host.Top<OptionsScreen>().HandleInput(GameHost.Press(Keys.Left));
                     Assert.Equal(before - 0.1f, SoundEngine.SoundVolume, 3);
-                    host.Top<OptionsScreen>().HandleInput(Press(Keys.Escape));   // Back saves
+                    host.Top<OptionsScreen>().HandleInput(GameHost.Press(Keys.Escape));   // Back saves
 
                     SoundEngine.SoundVolume = 1;
                     Assert.False(host.Game.LoadSettings(BidWhistGame.BidWhistSettingsFileName));
@@ -111,18 +104,17 @@ namespace BidWhist.Tests
                 LoadingScreen.Load(host.Screens, false, PlayerIndex.One, new BackgroundScreen(), new HelpScreen());
                 Assert.True(host.RunUntil(() => host.Top<HelpScreen>() != null, 10));
 
-                object topics = typeof(HelpScreen).GetField("topics", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Top<HelpScreen>());
+                object topics = GameHost.Field(host.Top<HelpScreen>(), "topics");
                 object controls = ((Array)topics).GetValue(0);
                 Slideshow slideshow = (Slideshow)controls.GetType().GetField("Slideshow").GetValue(controls);
-                FieldInfo slide = typeof(Slideshow).GetField("crtSlideIdx", BindingFlags.NonPublic | BindingFlags.Instance);
 
                 // The first slide stays 2 seconds, then the next comes by itself.
-                Assert.True(host.RunUntil(() => (int)slide.GetValue(slideshow) == 1, 6));
+                Assert.True(host.RunUntil(() => (int)GameHost.Field(slideshow, "crtSlideIdx") == 1, 6));
                 // Y stops it there; D (next) goes on from the last slide to the first.
-                host.Top<HelpScreen>().HandleInput(Press(Keys.Y));
-                Assert.False(host.RunUntil(() => (int)slide.GetValue(slideshow) != 1, 4));
-                host.Top<HelpScreen>().HandleInput(Press(Keys.D));
-                Assert.True(host.RunUntil(() => (int)slide.GetValue(slideshow) == 0, 3));
+                host.Top<HelpScreen>().HandleInput(GameHost.Press(Keys.Y));
+                Assert.False(host.RunUntil(() => (int)GameHost.Field(slideshow, "crtSlideIdx") != 1, 4));
+                host.Top<HelpScreen>().HandleInput(GameHost.Press(Keys.D));
+                Assert.True(host.RunUntil(() => (int)GameHost.Field(slideshow, "crtSlideIdx") == 0, 3));
             }
         }
     }

@@ -10,13 +10,6 @@ namespace BidWhist.Tests
 {
     public class PlayerMatchTests
     {
-        static InputState Press(Keys key)
-        {
-            InputState input = new InputState();
-            input.CurrentKeyboardStates[0] = new KeyboardState(key);
-            return input;
-        }
-
         static CreateOrFindSessionScreen PlayerMatchMenu(GameHost host)
         {
             Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
@@ -32,10 +25,9 @@ namespace BidWhist.Tests
             Assert.True(Guide.IsTrialMode);
             using (GameHost host = new GameHost())
             {
-                PlayerMatchMenu(host).HandleInput(Press(Keys.Enter));
+                PlayerMatchMenu(host).HandleInput(GameHost.Press(Keys.Enter));
                 Assert.True(host.RunUntil(() => host.Top<NetworkErrorScreen>() != null, 5));
-                string message = (string)typeof(MessageBoxScreen).GetField("message", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .GetValue(host.Top<NetworkErrorScreen>());
+                string message = (string)GameHost.Field(host.Top<NetworkErrorScreen>(), "message");
                 Assert.Equal(Resources.ErrorTrialMode, message);
                 Assert.Null(host.Top<LobbyScreen>());
                 Assert.Throws<GamerPrivilegeException>(() => NetworkSession.BeginFind(NetworkSessionType.PlayerMatch,
@@ -58,8 +50,7 @@ namespace BidWhist.Tests
                     host.Screens.AddScreen(signIn, PlayerIndex.One);
                     Assert.True(host.RunUntil(() => host.Top<ProfileSignInScreen>() == null, 5));
                     // The purchase prompt was answered (dismissed), and the profile never passed.
-                    Assert.True((bool)typeof(ProfileSignInScreen).GetField("skipTrialStuff",
-                        BindingFlags.NonPublic | BindingFlags.Instance).GetValue(signIn));
+                    Assert.True((bool)GameHost.Field(signIn, "skipTrialStuff"));
                     Assert.False(signedIn);
                     Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 5));
                 }
@@ -75,7 +66,7 @@ namespace BidWhist.Tests
             {
                 using (GameHost host = new GameHost())
                 {
-                    PlayerMatchMenu(host).HandleInput(Press(Keys.Enter));
+                    PlayerMatchMenu(host).HandleInput(GameHost.Press(Keys.Enter));
                     Assert.True(host.RunUntil(() => host.Top<LobbyScreen>() != null, 20));
 
                     NetworkSessionProperties search = new NetworkSessionProperties();

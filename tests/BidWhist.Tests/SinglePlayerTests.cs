@@ -7,11 +7,6 @@ namespace BidWhist.Tests
 {
     public class SinglePlayerTests
     {
-        static object Field(object owner, string name)
-        {
-            return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
-        }
-
         [Fact]
         public void ARoundAgainstTheAIReachesItsOutcome()
         {
@@ -22,18 +17,18 @@ namespace BidWhist.Tests
                 Assert.True(host.RunUntil(() => host.Top<GameplayScreen>() != null, 10));
 
                 GameplayScreen gameplay = host.Top<GameplayScreen>();
-                PlayTable table = (PlayTable)Field(gameplay, "playTable");
+                PlayTable table = (PlayTable)GameHost.Field(gameplay, "playTable");
                 // Steps of a quarter second let the AI play the human's seat when its time runs out.
                 TimeSpan step = TimeSpan.FromSeconds(0.25), total = TimeSpan.Zero;
-                for (int i = 0; i < 20000 && Field(table, "state").ToString() != "RoundOver"; i++)
+                for (int i = 0; i < 20000 && GameHost.Field(table, "state").ToString() != "RoundOver"; i++)
                 {
                     total += step;
                     gameplay.Update(new GameTime(total, step), false, false);
                     if (i % 50 == 0) host.Game.RunOneFrame();
                 }
 
-                Assert.Equal("RoundOver", Field(table, "state").ToString());
-                Assert.NotNull(Field(table, "winningAnim"));
+                Assert.Equal("RoundOver", GameHost.Field(table, "state").ToString());
+                Assert.NotNull(GameHost.Field(table, "winningAnim"));
                 host.Game.RunOneFrame();
             }
         }

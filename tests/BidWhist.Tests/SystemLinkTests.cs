@@ -12,21 +12,6 @@ namespace BidWhist.Tests
     /// <summary>The game as host, and a second copy's session joined over loopback in the test.</summary>
     public class SystemLinkTests
     {
-        static InputState Press(Keys key)
-        {
-            InputState input = new InputState();
-            input.CurrentKeyboardStates[0] = new KeyboardState(key);
-            return input;
-        }
-
-        static object Field(object owner, string name)
-        {
-            Type type = owner.GetType();
-            while (type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance) == null)
-                type = type.BaseType;
-            return type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
-        }
-
         /// <summary>Waits for an async operation, running the host's frames meanwhile.</summary>
         static T Finish<T>(GameHost host, IAsyncResult result, Func<IAsyncResult, T> end)
         {
@@ -41,7 +26,7 @@ namespace BidWhist.Tests
             LoadingScreen.Load(host.Screens, false, PlayerIndex.One, new LobbyBackgroundScreen(),
                 new CreateOrFindSessionScreen(NetworkSessionType.SystemLink));
             Assert.True(host.RunUntil(() => host.Top<CreateOrFindSessionScreen>() != null, 10));
-            host.Top<CreateOrFindSessionScreen>().HandleInput(Press(Keys.Enter));
+            host.Top<CreateOrFindSessionScreen>().HandleInput(GameHost.Press(Keys.Enter));
             Assert.True(host.RunUntil(() => host.Top<LobbyScreen>() != null, 20));
             return host.Top<LobbyScreen>();
         }
@@ -78,7 +63,7 @@ namespace BidWhist.Tests
                     Assert.True(client.Host.IsHost && !client.Host.IsLocal);
 
                     client.LocalGamers[0].IsReady = true;
-                    lobby.HandleInput(Press(Keys.Enter));
+                    lobby.HandleInput(GameHost.Press(Keys.Enter));
                     Assert.True(host.RunUntil(() => host.Top<GameplayScreen>() != null, 10));
                     client.Update();
                     Assert.Equal(NetworkSessionState.Playing, client.SessionState);
@@ -98,7 +83,7 @@ namespace BidWhist.Tests
                     Assert.True(host.RunUntil(() => host.Top<GameplayScreen>() != null, 10));
                     client.Update();
                     GameplayScreen gameplay = host.Top<GameplayScreen>();
-                    PlayTable hostTable = (PlayTable)Field(gameplay, "playTable");
+                    PlayTable hostTable = (PlayTable)GameHost.Field(gameplay, "playTable");
                     PlayTable clientTable = new PlayTable(host.Screens, client, PlayerIndex.One);
                     clientTable.PrepareStartGame();
 
@@ -118,7 +103,7 @@ namespace BidWhist.Tests
 
                     // Voice settings, from the pause menu: muting the other gamer is sent to it.
                     host.Screens.AddScreen(new VoiceSettingsScreen(HostSession(host), hostTable.GetMutedGamer, hostTable.MuteGamer), PlayerIndex.One);
-                    host.Top<VoiceSettingsScreen>().HandleInput(Press(Keys.Enter));
+                    host.Top<VoiceSettingsScreen>().HandleInput(GameHost.Press(Keys.Enter));
                     bool mutedByHim = false, mutedByMe;
                     Assert.True(host.RunUntil(() =>
                     {
@@ -132,11 +117,11 @@ namespace BidWhist.Tests
             }
         }
 
-        static bool RoundOver(PlayTable table) { return Field(table, "state").ToString() == "RoundOver"; }
+        static bool RoundOver(PlayTable table) { return GameHost.Field(table, "state").ToString() == "RoundOver"; }
 
         static string Scores(PlayTable table)
         {
-            ArrayR<Player> players = (ArrayR<Player>)Field(table, "players");
+            ArrayR<Player> players = (ArrayR<Player>)GameHost.Field(table, "players");
             return string.Join(",", players.Select(p => p.Gamertag + ":" + p.NumBooksWon + "/" + p.TeamScore));
         }
 
@@ -149,12 +134,12 @@ namespace BidWhist.Tests
                 NetworkSession client = Join(host);
                 HostSession(host).StartGame();
                 Assert.True(host.RunUntil(() => host.Top<GameplayScreen>() != null, 10));
-                PlayTable hostTable = (PlayTable)Field(host.Top<GameplayScreen>(), "playTable");
+                PlayTable hostTable = (PlayTable)GameHost.Field(host.Top<GameplayScreen>(), "playTable");
                 PlayTable clientTable = new PlayTable(host.Screens, client, PlayerIndex.One);
                 clientTable.PrepareStartGame();
-                Assert.True(host.RunUntil(() => { client.Update(); clientTable.Update(0.02f); return Field(hostTable, "state").ToString() == "Playing"; }, 20));
+                Assert.True(host.RunUntil(() => { client.Update(); clientTable.Update(0.02f); return GameHost.Field(hostTable, "state").ToString() == "Playing"; }, 20));
 
-                ArrayR<Player> players = (ArrayR<Player>)Field(hostTable, "players");
+                ArrayR<Player> players = (ArrayR<Player>)GameHost.Field(hostTable, "players");
                 Player seat = players.First(p => p.Gamer != null && !p.Gamer.IsLocal);
                 clientTable.Dispose();
                 client.Dispose();
@@ -177,10 +162,10 @@ namespace BidWhist.Tests
                     client.SessionEnded += (s, e) => reason = e.EndReason;
 
                     // The host highlights the other gamer and confirms its removal.
-                    lobby.HandleInput(Press(Keys.Down));
-                    lobby.HandleInput(Press(Keys.Enter));
+                    lobby.HandleInput(GameHost.Press(Keys.Down));
+                    lobby.HandleInput(GameHost.Press(Keys.Enter));
                     Assert.True(host.RunUntil(() => host.Top<MessageBoxScreen>() != null, 5));
-                    host.Top<MessageBoxScreen>().HandleInput(Press(Keys.Enter));
+                    host.Top<MessageBoxScreen>().HandleInput(GameHost.Press(Keys.Enter));
 
                     Assert.True(host.RunUntil(() => { client.Update(); return reason != null; }, 10));
                     Assert.Equal(NetworkSessionEndReason.RemovedByHost, reason);
@@ -213,7 +198,7 @@ namespace BidWhist.Tests
                 NetworkSessionJoinException error = Assert.Throws<NetworkSessionJoinException>(() =>
                     Finish(host, NetworkSession.BeginJoin(available, null, null), NetworkSession.EndJoin));
                 Assert.Equal(NetworkSessionJoinError.SessionNotJoinable, error.JoinError);
-                Assert.Equal(Resources.ErrorSessionNotJoinable, Field(new NetworkErrorScreen(error), "message"));
+                Assert.Equal(Resources.ErrorSessionNotJoinable, GameHost.Field(new NetworkErrorScreen(error), "message"));
 
                 // A playing session is not listed by a search either, and a gone one is not found.
                 Assert.Equal(0, Finish(host, NetworkSession.BeginFind(NetworkSessionType.SystemLink, Gamer.SignedInGamers, any, null, null), NetworkSession.EndFind).Count);
@@ -222,7 +207,7 @@ namespace BidWhist.Tests
                     Finish(host, NetworkSession.BeginJoin(available, null, null), NetworkSession.EndJoin));
                 Assert.Equal(NetworkSessionJoinError.SessionNotFound, error.JoinError);
                 Assert.Equal(Resources.ErrorSessionFull,
-                    Field(new NetworkErrorScreen(new NetworkSessionJoinException(NetworkSessionJoinError.SessionFull)), "message"));
+                    GameHost.Field(new NetworkErrorScreen(new NetworkSessionJoinException(NetworkSessionJoinError.SessionFull)), "message"));
             }
         }
     }

@@ -19,13 +19,6 @@ namespace BidWhist.Tests
             TournamentComponent.AllGamers.Clear();
         }
 
-        static InputState Press(Keys key)
-        {
-            InputState input = new InputState();
-            input.CurrentKeyboardStates[0] = new KeyboardState(key);
-            return input;
-        }
-
         static T Finish<T>(GameHost host, Action pump, IAsyncResult result, Func<IAsyncResult, T> end)
         {
             Assert.True(host.RunUntil(() => { pump(); return result.IsCompleted; }, 20));
@@ -47,7 +40,7 @@ namespace BidWhist.Tests
 
         static NetworkSession Lobby(TournamentScreen screen)
         {
-            return (NetworkSession)typeof(TournamentScreen).GetField("lobbySession", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(screen);
+            return (NetworkSession)GameHost.Field(screen, "lobbySession");
         }
 
         /// <summary>The game hosting a generic tournament, as the Create generic entry starts it.</summary>
@@ -81,9 +74,9 @@ namespace BidWhist.Tests
                 Assert.Equal(0, Find(host, () => { }, Props(lobby, TournamentComponent.CrtTourId + 1)).Count);
 
                 // Leaving asks first, then ends the tournament and goes back to the session menu.
-                screen.HandleInput(Press(Keys.Escape));
+                screen.HandleInput(GameHost.Press(Keys.Escape));
                 Assert.True(host.RunUntil(() => host.Top<MessageBoxScreen>() != null, 5));
-                host.Top<MessageBoxScreen>().HandleInput(Press(Keys.Enter));
+                host.Top<MessageBoxScreen>().HandleInput(GameHost.Press(Keys.Enter));
                 Assert.True(host.RunUntil(() => host.Top<CreateOrFindSessionScreen>() != null, 10));
                 Assert.False(TournamentComponent.IsTournamentOn);
             }
@@ -104,13 +97,13 @@ namespace BidWhist.Tests
                 Assert.True(host.RunUntil(() => { pump(); return host.Top<CreateFindTournamentScreen>() != null; }, 10));
 
                 CreateFindTournamentScreen menu = host.Top<CreateFindTournamentScreen>();
-                menu.HandleInput(Press(Keys.Down));
+                menu.HandleInput(GameHost.Press(Keys.Down));
                 menu.HandleInput(new InputState());
-                menu.HandleInput(Press(Keys.Down));
+                menu.HandleInput(GameHost.Press(Keys.Down));
                 menu.HandleInput(new InputState());
-                menu.HandleInput(Press(Keys.Enter));
+                menu.HandleInput(GameHost.Press(Keys.Enter));
                 Assert.True(host.RunUntil(() => { pump(); return host.Top<JoinTournamentScreen>() != null; }, 20));
-                host.Top<JoinTournamentScreen>().HandleInput(Press(Keys.Enter));
+                host.Top<JoinTournamentScreen>().HandleInput(GameHost.Press(Keys.Enter));
 
                 Assert.True(host.RunUntil(() => { pump(); return host.Top<TournamentScreen>() != null && Lobby(host.Top<TournamentScreen>()) != null; }, 20));
                 Assert.Equal(4242, TournamentComponent.CrtTourId);
@@ -133,7 +126,7 @@ namespace BidWhist.Tests
 
                 // Both ready: the host sends each gamer its room, then the start.
                 other.LocalGamers[0].IsReady = true;
-                screen.HandleInput(Press(Keys.Enter));
+                screen.HandleInput(GameHost.Press(Keys.Enter));
                 PacketReader reader = new PacketReader();
                 int room = -1;
                 bool started = false;
@@ -193,7 +186,7 @@ namespace BidWhist.Tests
                     Assert.Equal("Defeated by Bob", hostGamer.GetInfoString());
                     Assert.Equal(1, bobGamer.NumRoundsWon);
                     Assert.Equal("Tournament Winner!", bobGamer.GetInfoString());
-                    Assert.True((bool)typeof(TournamentScreen).GetField("tournamentIsOver", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(screen));
+                    Assert.True((bool)GameHost.Field(screen, "tournamentIsOver"));
                 }
             }
         }

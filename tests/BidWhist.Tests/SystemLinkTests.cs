@@ -51,6 +51,41 @@ namespace BidWhist.Tests
         }
 
         [Fact]
+        public void FoundSessionsAreListedAndOneIsJoined()
+        {
+            using (GameHost host = new GameHost())
+            {
+                Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
+                LoadingScreen.Load(host.Screens, false, PlayerIndex.One, new LobbyBackgroundScreen(),
+                    new CreateOrFindSessionScreen(NetworkSessionType.SystemLink));
+                Assert.True(host.RunUntil(() => host.Top<CreateOrFindSessionScreen>() != null, 10));
+                CreateOrFindSessionScreen menu = host.Top<CreateOrFindSessionScreen>();
+                menu.HandleInput(GameHost.Press(Keys.Down));
+
+                // With no session about, the search says so.
+                menu.HandleInput(GameHost.Press(Keys.Enter));
+                Assert.True(host.RunUntil(() => host.Top<MessageBoxScreen>() != null, 20));
+                Assert.Equal(Resources.NoSessionsFound, GameHost.Field(host.Top<MessageBoxScreen>(), "message"));
+                host.Top<MessageBoxScreen>().HandleInput(GameHost.Press(Keys.Enter));
+                Assert.True(host.RunUntil(() => host.Top<MessageBoxScreen>() == null, 5));
+
+                NetworkSessionProperties properties = new NetworkSessionProperties();
+                properties[(int)SessionProp.GameMode] = 0;
+                IAsyncResult create = NetworkSession.BeginCreate(NetworkSessionType.SystemLink,
+                    new[] { new SignedInGamer("Bob", PlayerIndex.Two) }, 4, 0, properties, null, null);
+                using (NetworkSession other = Finish(host, create, NetworkSession.EndCreate))
+                {
+                    menu.HandleInput(GameHost.Press(Keys.Enter));
+                    Assert.True(host.RunUntil(() => { other.Update(); return host.Top<JoinSessionScreen>() != null; }, 20));
+                    host.Top<JoinSessionScreen>().HandleInput(GameHost.Press(Keys.Enter));
+                    Assert.True(host.RunUntil(() => { other.Update(); return host.Top<LobbyScreen>() != null; }, 20));
+                    Assert.Equal(2, other.AllGamers.Count);
+                    Assert.Equal("Bob", HostSession(host).Host.Gamertag);
+                }
+            }
+        }
+
+        [Fact]
         public void BothReadyInTheLobbyStartsTheGame()
         {
             using (GameHost host = new GameHost())

@@ -86,6 +86,26 @@ namespace BidWhist.Tests
         }
 
         [Fact]
+        public void AHostAloneForcesTheStartAndTheAIFillsTheSeats()
+        {
+            using (GameHost host = new GameHost())
+            {
+                LobbyScreen lobby = CreateSession(host);
+                lobby.HandleInput(GameHost.Press(Keys.Enter));
+                Assert.True(HostSession(host).LocalGamers[0].IsReady);
+                lobby.HandleInput(GameHost.Press(Keys.Enter));
+                Assert.True(host.RunUntil(() => host.Top<MessageBoxScreen>() != null, 5));
+                Assert.Equal(Resources.ConfirmForceStartGame + Resources.MessageBoxUsage, GameHost.Field(host.Top<MessageBoxScreen>(), "message"));
+                host.Top<MessageBoxScreen>().HandleInput(GameHost.Press(Keys.Enter));
+
+                Assert.True(host.RunUntil(() => host.Top<GameplayScreen>() != null, 10));
+                PlayTable table = (PlayTable)GameHost.Field(host.Top<GameplayScreen>(), "playTable");
+                Assert.True(host.RunUntil(() => ((ArrayR<Player>)GameHost.Field(table, "players")).Count == 4, 10));
+                Assert.Equal(1, ((ArrayR<Player>)GameHost.Field(table, "players")).Count(p => p.Gamer != null));
+            }
+        }
+
+        [Fact]
         public void BothReadyInTheLobbyStartsTheGame()
         {
             using (GameHost host = new GameHost())

@@ -410,7 +410,7 @@ namespace Microsoft.Xna.Framework.Net
             Task<T> task = Task.Factory.StartNew(_ => work(), state, CancellationToken.None,
                 TaskCreationOptions.LongRunning, TaskScheduler.Default);
             if (callback != null)
-                task.ContinueWith(t => GamerServicesComponent.Queue(() => { callback(t); return null; }, null, null));
+                task.ContinueWith(t => GamerServicesComponent.Queue(() => null, _ => callback(t), null));
             return task;
         }
 

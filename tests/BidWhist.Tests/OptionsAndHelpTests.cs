@@ -96,6 +96,32 @@ namespace BidWhist.Tests
         }
 
         [Fact]
+        public void TheViewportScreenSetsTheInterpolationFactorThenGoesToTheMainMenu()
+        {
+            KeepingSettings(() =>
+            {
+                using (GameHost host = new GameHost())
+                {
+                    Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
+                    LoadingScreen.Load(host.Screens, false, PlayerIndex.One, new OptionsBackgroundScreen(), new AdjustViewportScreen());
+                    Assert.True(host.RunUntil(() => host.Top<AdjustViewportScreen>() != null, 10));
+
+                    Resolution.InterpolationFactor = 0;
+                    host.Top<AdjustViewportScreen>().HandleInput(GameHost.Press(Keys.Left));
+                    Assert.Equal(0.1f, Resolution.InterpolationFactor, 3);
+                    host.Top<AdjustViewportScreen>().HandleInput(GameHost.Press(Keys.Down));
+                    host.Top<AdjustViewportScreen>().HandleInput(GameHost.Press(Keys.Enter));   // Done
+
+                    Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 10));
+                    Resolution.InterpolationFactor = 0;
+                    host.Game.LoadSettings(BidWhistGame.BidWhistSettingsFileName);
+                    Assert.Equal(0.1f, Resolution.InterpolationFactor, 3);
+                    Resolution.InterpolationFactor = 0;
+                }
+            });
+        }
+
+        [Fact]
         public void AHelpTopicsSlideshowMovesOn()
         {
             using (GameHost host = new GameHost())

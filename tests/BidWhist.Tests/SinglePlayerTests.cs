@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -92,6 +93,10 @@ namespace BidWhist.Tests
 
                 Assert.Equal("RoundOver", GameHost.Field(table, "state").ToString());
                 Assert.NotNull(GameHost.Field(table, "winningAnim"));
+                // Twelve tricks and the kitty's book; the bidders' score always moves.
+                ArrayR<Player> players = (ArrayR<Player>)GameHost.Field(table, "players");
+                Assert.Equal(13, players.Sum(p => p.NumBooksWon));
+                Assert.Contains(players, p => p.TeamScore != 0);
                 host.Game.RunOneFrame();
             }
         }

@@ -73,7 +73,10 @@ namespace BidWhist.Tests
                     search[(int)SessionProp.GameMode] = 0;
                     IAsyncResult find = NetworkSession.BeginFind(NetworkSessionType.PlayerMatch, Gamer.SignedInGamers, search, null, null);
                     Assert.True(host.RunUntil(() => find.IsCompleted, 20));
-                    Assert.Equal(1, NetworkSession.EndFind(find).Count);
+                    AvailableNetworkSessionCollection found = NetworkSession.EndFind(find);
+                    Assert.Equal(1, found.Count);
+                    using (NetworkSession bob = host.JoinAs(found[0], "Bob"))
+                        Assert.Equal(NetworkSessionType.PlayerMatch, bob.SessionType);
 
                     find = NetworkSession.BeginFind(NetworkSessionType.SystemLink, Gamer.SignedInGamers, search, null, null);
                     Assert.True(host.RunUntil(() => find.IsCompleted, 20));

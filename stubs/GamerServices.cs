@@ -149,7 +149,7 @@ namespace Microsoft.Xna.Framework.GamerServices
         }
     }
 
-    public enum MessageBoxIcon { None, Error, Warning, Alert }
+    public enum MessageBoxIcon { Warning }
 
     public static class Guide
     {

@@ -23,7 +23,7 @@ namespace Microsoft.Xna.Framework.Net
     public enum NetworkSessionState { Lobby, Playing, Ended }
     public enum NetworkSessionEndReason { ClientSignedOut, HostEndedSession, RemovedByHost, Disconnected }
     public enum NetworkSessionJoinError { SessionNotFound, SessionNotJoinable, SessionFull }
-    public enum SendDataOptions { None, Reliable, InOrder, ReliableInOrder, Chat }
+    public enum SendDataOptions { ReliableInOrder }
 
     public class NetworkSessionJoinException : NetworkException
     {

@@ -87,7 +87,7 @@ namespace Microsoft.Xna.Framework.Net
 
     public class NetworkSessionProperties
     {
-        public const int Count = 5;
+        internal const int Count = 5;
         readonly int?[] values = new int?[Count];
 
         public int? this[int index]
@@ -330,7 +330,7 @@ namespace Microsoft.Xna.Framework.Net
     public sealed class NetworkSession : IDisposable
     {
         internal const byte Everyone = 255;
-        public const int PortRange = 16;
+        const int PortRange = 16;
         static readonly TimeSpan ReplyTimeout = TimeSpan.FromSeconds(10);
 
         readonly List<NetworkGamer> allGamers = new List<NetworkGamer>();

@@ -35,6 +35,15 @@ namespace BidWhist.Tests
 
         public T Top<T>() where T : GameScreen { return Screens.GetScreens().OfType<T>().LastOrDefault(); }
 
+        /// <summary>From the main menu, loads the screens as the menus do and waits for the last one.</summary>
+        public T Open<T>(params GameScreen[] screens) where T : GameScreen
+        {
+            Assert.True(RunUntil(() => Top<MainMenuScreen>() != null, 20));
+            LoadingScreen.Load(Screens, false, PlayerIndex.One, screens);
+            Assert.True(RunUntil(() => Top<T>() != null, 10));
+            return Top<T>();
+        }
+
         /// <summary>Runs frames until the condition holds, for at most the given seconds.</summary>
         public bool RunUntil(Func<bool> condition, double seconds)
         {

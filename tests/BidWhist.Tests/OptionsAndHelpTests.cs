@@ -35,9 +35,7 @@ namespace BidWhist.Tests
             {
                 using (GameHost host = new GameHost())
                 {
-                    Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
-                    LoadingScreen.Load(host.Screens, false, PlayerIndex.One, new OptionsBackgroundScreen(), new OptionsScreen());
-                    Assert.True(host.RunUntil(() => host.Top<OptionsScreen>() != null, 10));
+                    host.Open<OptionsScreen>(new OptionsBackgroundScreen(), new OptionsScreen());
 
                     float before = SoundEngine.SoundVolume;
                     host.Top<OptionsScreen>().HandleInput(GameHost.Press(Keys.Left));
@@ -102,9 +100,7 @@ namespace BidWhist.Tests
             {
                 using (GameHost host = new GameHost())
                 {
-                    Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
-                    LoadingScreen.Load(host.Screens, false, PlayerIndex.One, new OptionsBackgroundScreen(), new AdjustViewportScreen());
-                    Assert.True(host.RunUntil(() => host.Top<AdjustViewportScreen>() != null, 10));
+                    host.Open<AdjustViewportScreen>(new OptionsBackgroundScreen(), new AdjustViewportScreen());
 
                     Resolution.InterpolationFactor = 0;
                     host.Top<AdjustViewportScreen>().HandleInput(GameHost.Press(Keys.Left));
@@ -126,9 +122,7 @@ namespace BidWhist.Tests
         {
             using (GameHost host = new GameHost())
             {
-                Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
-                LoadingScreen.Load(host.Screens, false, PlayerIndex.One, new BackgroundScreen(), new HelpScreen());
-                Assert.True(host.RunUntil(() => host.Top<HelpScreen>() != null, 10));
+                host.Open<HelpScreen>(new BackgroundScreen(), new HelpScreen());
 
                 object topics = GameHost.Field(host.Top<HelpScreen>(), "topics");
                 object controls = ((Array)topics).GetValue(0);

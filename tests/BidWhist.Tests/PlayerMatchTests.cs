@@ -12,11 +12,7 @@ namespace BidWhist.Tests
     {
         static CreateOrFindSessionScreen PlayerMatchMenu(GameHost host)
         {
-            Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
-            LoadingScreen.Load(host.Screens, false, PlayerIndex.One, new LobbyBackgroundScreen(),
-                new CreateOrFindSessionScreen(NetworkSessionType.PlayerMatch));
-            Assert.True(host.RunUntil(() => host.Top<CreateOrFindSessionScreen>() != null, 10));
-            return host.Top<CreateOrFindSessionScreen>();
+            return host.Open<CreateOrFindSessionScreen>(new LobbyBackgroundScreen(), new CreateOrFindSessionScreen(NetworkSessionType.PlayerMatch));
         }
 
         [Fact]

@@ -36,9 +36,7 @@ namespace BidWhist.Tests
         {
             using (GameHost host = new GameHost())
             {
-                Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
-                LoadingScreen.Load(host.Screens, true, PlayerIndex.One, new GameplayScreen());
-                Assert.True(host.RunUntil(() => host.Top<GameplayScreen>() != null, 10));
+                host.Open<GameplayScreen>(new GameplayScreen());
                 PlayTable table = (PlayTable)GameHost.Field(host.Top<GameplayScreen>(), "playTable");
                 Player human = ((ArrayR<Player>)GameHost.Field(table, "players"))[0];
 
@@ -76,9 +74,7 @@ namespace BidWhist.Tests
         {
             using (GameHost host = new GameHost())
             {
-                Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
-                LoadingScreen.Load(host.Screens, true, PlayerIndex.One, new GameplayScreen());
-                Assert.True(host.RunUntil(() => host.Top<GameplayScreen>() != null, 10));
+                host.Open<GameplayScreen>(new GameplayScreen());
 
                 GameplayScreen gameplay = host.Top<GameplayScreen>();
                 PlayTable table = (PlayTable)GameHost.Field(gameplay, "playTable");

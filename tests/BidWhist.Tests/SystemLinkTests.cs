@@ -22,11 +22,8 @@ namespace BidWhist.Tests
         /// <summary>The host game in its lobby after Create session, as the menus take it there.</summary>
         static LobbyScreen CreateSession(GameHost host)
         {
-            Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
-            LoadingScreen.Load(host.Screens, false, PlayerIndex.One, new LobbyBackgroundScreen(),
-                new CreateOrFindSessionScreen(NetworkSessionType.SystemLink));
-            Assert.True(host.RunUntil(() => host.Top<CreateOrFindSessionScreen>() != null, 10));
-            host.Top<CreateOrFindSessionScreen>().HandleInput(GameHost.Press(Keys.Enter));
+            host.Open<CreateOrFindSessionScreen>(new LobbyBackgroundScreen(), new CreateOrFindSessionScreen(NetworkSessionType.SystemLink))
+                .HandleInput(GameHost.Press(Keys.Enter));
             Assert.True(host.RunUntil(() => host.Top<LobbyScreen>() != null, 20));
             return host.Top<LobbyScreen>();
         }
@@ -55,11 +52,8 @@ namespace BidWhist.Tests
         {
             using (GameHost host = new GameHost())
             {
-                Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
-                LoadingScreen.Load(host.Screens, false, PlayerIndex.One, new LobbyBackgroundScreen(),
+                CreateOrFindSessionScreen menu = host.Open<CreateOrFindSessionScreen>(new LobbyBackgroundScreen(),
                     new CreateOrFindSessionScreen(NetworkSessionType.SystemLink));
-                Assert.True(host.RunUntil(() => host.Top<CreateOrFindSessionScreen>() != null, 10));
-                CreateOrFindSessionScreen menu = host.Top<CreateOrFindSessionScreen>();
                 menu.HandleInput(GameHost.Press(Keys.Down));
 
                 // With no session about, the search says so.

@@ -46,11 +46,10 @@ namespace BidWhist.Tests
         /// <summary>The game hosting a generic tournament, as the Create generic entry starts it.</summary>
         static TournamentScreen CreateTournament(GameHost host)
         {
-            Assert.True(host.RunUntil(() => host.Top<MainMenuScreen>() != null, 20));
-            LoadingScreen.Load(host.Screens, false, PlayerIndex.One, new LobbyBackgroundScreen(),
+            TournamentScreen screen = host.Open<TournamentScreen>(new LobbyBackgroundScreen(),
                 new TournamentScreen(NetworkSessionType.SystemLink, SessionTournamentType.Generic, 4));
-            Assert.True(host.RunUntil(() => host.Top<TournamentScreen>() != null && Lobby(host.Top<TournamentScreen>()) != null, 20));
-            return host.Top<TournamentScreen>();
+            Assert.True(host.RunUntil(() => Lobby(screen) != null, 20));
+            return screen;
         }
 
         [Fact]

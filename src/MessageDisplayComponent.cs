@@ -51,7 +51,8 @@ namespace BidWhist
             foreach (Message message in messages)
             {
                 TimeSpan left = ShowTime - message.Age;
-                float alpha = Math.Min(1, (float)Math.Min(message.Age.TotalSeconds, left.TotalSeconds) / (float)FadeTime.TotalSeconds);
+                // Fades in over FadeTime and out over the last FadeTime.
+                float alpha = (float)(Math.Min(message.Age.TotalSeconds, left.TotalSeconds) / FadeTime.TotalSeconds);
                 Useful.DrawStringCentered(ga, message.Text, ga.MainFont, Resolution.VirtWidthOver2, y,
                     1, GameScreen.SelectedEntryColor * MathHelper.Clamp(alpha, 0, 1));
                 y += ga.MainFont.LineSpacing;

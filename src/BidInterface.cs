@@ -256,7 +256,7 @@ namespace BidWhist
 		{
 			if (mode == BidMode.SelectBookAndDir)
 			{
-				if (reset)
+				if (reset || overBttn == BidType.None)
 					overBttn = BidType.Pass;
 				// Skips disabled buttons and wraps from the last book to the first direction, then
 				// to Bid and Pass, then back to three books. Pass is enabled whenever the last
@@ -304,7 +304,7 @@ namespace BidWhist
 				// Walks the same cycle as NextButton in reverse.
 				do
 				{
-					if (overBttn == BidType.BookThree)
+					if (overBttn <= BidType.BookThree)
 						overBttn = BidType.Pass;
 					else if (overBttn == BidType.DirUptown)
 						overBttn = BidType.BookSeven;
@@ -344,7 +344,7 @@ namespace BidWhist
 
 		private bool PressButton(BidType bidButton)
 		{
-			if (mode == BidMode.SelectBookAndDir)
+			if (mode == BidMode.SelectBookAndDir && bidButton != BidType.None)
 			{
 				// Pressing the chosen book again clears both book and direction. Choosing a new
 				// book drops a direction that no longer beats the standing bid.

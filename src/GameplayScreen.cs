@@ -226,8 +226,9 @@ namespace BidWhist
             // During a tournament, return-to-lobby leaves the session instead.
             if (!TournamentComponent.IsTournamentOn)
             {
-                // EndGame puts the session in the Lobby state, which Update then acts on.
-                if (networkSession.SessionState == NetworkSessionState.Playing)
+                // EndGame puts the session in the Lobby state, which Update then acts on. Only the
+                // host may end the game; another peer waits for the host's Lobby state.
+                if (networkSession.IsHost && networkSession.SessionState == NetworkSessionState.Playing)
                 {
                     OnLeavingSession(this, e);
                     networkSession.EndGame();

@@ -97,12 +97,12 @@ namespace BidWhist
                     ),
 
                     new Topic(Resources.HelpCredits, menuEntries,
-                        AssetsLibrary.Textures.WhistScore, 2f,
-                        AssetsLibrary.Textures.WhistScore, 3f
+                        AssetsLibrary.Textures.WhistCredits, 2f
                     ),
 
                     new Topic(Resources.HelpScore, menuEntries,
-                        AssetsLibrary.Textures.WhistCredits, 2f
+                        AssetsLibrary.Textures.WhistScore, 2f,
+                        AssetsLibrary.Textures.WhistScore, 3f
                     )
                 };
 

@@ -165,9 +165,11 @@ namespace BidWhist
                                             {
                                             // The gamer is looked up by tag again when the box is
                                             // accepted, because they may have left while it was
-                                            // open; if they are gone nothing is removed.
+                                            // open; if they are gone nothing is removed. A gamer on
+                                            // this machine is never removed, as the host's own
+                                            // machine cannot leave by this call.
                                             foreach (NetworkGamer networkGamer in networkSession.AllGamers) 
-                                                if (selectedGamertag == networkGamer.Gamertag)
+                                                if (selectedGamertag == networkGamer.Gamertag && !networkGamer.IsLocal)
                                                 {
                                                     // Removing the machine drops every gamer signed in
                                                     // on it, not only the highlighted one.

@@ -2118,6 +2118,8 @@ namespace BidWhist
 					PlaceCard(crtPlayerIdx, playedCard, false);
 					idxNextPackageToUse = iPackage + 1;
 					package.Used = true;
+					// The seat changes only when the turn completes, so later cards wait for it.
+					break;
 				} else if (package.Flag == PlayerPackage.DescFlag.InitialBid) {
 					CrtPlayer.BidInterface.SetPackedBids(package.Param1);
 					FinalizeInitialBid(crtPlayerIdx, false);

@@ -112,12 +112,13 @@ namespace BidWhist
             {
                 gamertag = gamer.Gamertag;
                 networkGamer = gamer as NetworkGamer;
-                // If the profile request cannot be started, temp stays null and the default
-                // picture is drawn.
+                // temp holds the gamer before the request starts, so a callback that completes at
+                // once finds it. If the request cannot be started, temp goes back to null and the
+                // default picture is drawn.
                 try
                 {
-                    gamer.BeginGetProfile(OnGamerProfile, null);
                     temp = gamer;
+                    gamer.BeginGetProfile(OnGamerProfile, null);
                 }
                 catch
                 {
@@ -194,7 +195,7 @@ namespace BidWhist
             Vector3 toRot = ComputeCardPosAng(i, 0);
             float t = (withAnim) ? 0.4f : 0; // with/without animation
             float afterRot = localPlayer ? 0 : 180;
-            card.TranslateRotate(toRot.X, toRot.Y, -200, toRot.Z, afterRot, 0.4f);
+            card.TranslateRotate(toRot.X, toRot.Y, -200, toRot.Z, afterRot, t);
             card.SetIndexRender(10 + i);
             // The new card is already animating to its slot. Every other card is moved because the
             // count, and possibly their index, changed.
@@ -413,7 +414,8 @@ namespace BidWhist
                 try
                 {
                     GamerProfile profile = temp as GamerProfile;
-                    gamerPictureTex = Texture2D.FromStream(ga.GraphicsDevice, profile.GetGamerPicture());
+                    using (System.IO.Stream picture = profile.GetGamerPicture())
+                        gamerPictureTex = Texture2D.FromStream(ga.GraphicsDevice, picture);
                     tex_ = gamerPictureTex;
                 }
                 catch

@@ -168,13 +168,14 @@ namespace BidWhist
             // are we the first to join this tournament
             if (tourId != null)
             {
-                // Only the first session joined sets the id and resets the round. Sessions for
-                // later rounds keep both.
+                // Only the first session joined sets the id, resets the round and empties the pool
+                // of gamers. Sessions for later rounds keep all three.
                 if (!IsTournamentOn)
                 {
                     // set global tournament id and init objects for new round
                     CrtTourId = tourId.Value;
                     TournamentRound = 0;
+                    AllGamers.Clear();
 
                     // init AI gamer
                     if (DebugWithAI) { AllGamers.Add(new TournamentGamer(null)); AllGamers.Add(new TournamentGamer(null)); }

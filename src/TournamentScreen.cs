@@ -752,7 +752,10 @@ namespace BidWhist
                             maxSession = ans;
                         }
 
-                    StartJoinLobby(maxSession);
+                    if (maxSession != null)
+                        StartJoinLobby(maxSession);
+                    else
+                        StartCreateLobby();
                 }
             }
             catch (Exception exc)
@@ -923,6 +926,7 @@ namespace BidWhist
                 }
                 else
                 {
+                    availableSessions = gameSessions;
                     NetworkSession.BeginJoin(gameSessions[0], OnGameRoomSessionJoined, null);
                 }
             }
@@ -1182,7 +1186,7 @@ namespace BidWhist
 
             if (numForced > 0)
             {
-                title = string.Format("Force start requested by {0} players ({1}%)", numForced, 100f * numForced / list.Count);
+                title = string.Format("Force start requested by {0} players ({1}%)", numForced, 100f * numForced / numReady);
                 Useful.DrawStringCentered(ga, title, font, Resolution.VirtWidthOver2, titleLocationY + 30 - animValue * 100, FontScale, Color.Red);
             }
 

@@ -102,8 +102,8 @@ namespace BidWhist
         //----------------------------------------------------------------------
         public bool IsGameOver
         {
-            // Only players[0]'s score is tested. Both bidding players always receive the same
-            // addition, so either one stands for the team.
+            // players[0] and players[2] stand for their teams, as both players of a team always
+            // receive the same addition.
             get { return GameWonByBidders || GameLostByBidders; }
         }
 
@@ -116,7 +116,7 @@ namespace BidWhist
         //----------------------------------------------------------------------
         public bool GameLostByBidders
         {
-            get { return players[0].TeamScore <= -TeamScoreWin; }
+            get { return players[0].TeamScore <= -TeamScoreWin || players[2].TeamScore >= TeamScoreWin; }
         }
 
         //----------------------------------------------------------------------
@@ -220,8 +220,8 @@ namespace BidWhist
         //----------------------------------------------------------------------
         public void GetGameWinners(out Player winner1, out Player winner2)
         {
-            // A win gives the bidding pair, and a loss at -7 gives the other pair. Both outputs
-            // are null while the game goes on.
+            // A win gives the bidding pair, and a loss (at -7, or the other pair at 7) gives the
+            // other pair. Both outputs are null while the game goes on.
             if (GameWonByBidders)
             {
                 winner1 = players[0];

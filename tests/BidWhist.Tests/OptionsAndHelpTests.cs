@@ -117,6 +117,13 @@ namespace BidWhist.Tests
             });
         }
 
+        static object FirstSlide(object topic)
+        {
+            object slides = GameHost.Field(topic.GetType().GetField("Slideshow").GetValue(topic), "slides");
+            object slide = slides.GetType().GetProperty("Item").GetValue(slides, new object[] { 0 });
+            return slide.GetType().GetField("TexLabel").GetValue(slide);
+        }
+
         [Fact]
         public void AHelpTopicsSlideshowMovesOn()
         {
@@ -135,6 +142,10 @@ namespace BidWhist.Tests
                 Assert.False(host.RunUntil(() => (int)GameHost.Field(slideshow, "crtSlideIdx") != 1, 4));
                 host.Top<HelpScreen>().HandleInput(GameHost.Press(Keys.D));
                 Assert.True(host.RunUntil(() => (int)GameHost.Field(slideshow, "crtSlideIdx") == 0, 3));
+
+                // The Credits and Score topics show their own slides.
+                Assert.Equal(AssetsLibrary.Textures.WhistCredits, FirstSlide(((Array)topics).GetValue(2)));
+                Assert.Equal(AssetsLibrary.Textures.WhistScore, FirstSlide(((Array)topics).GetValue(3)));
             }
         }
     }

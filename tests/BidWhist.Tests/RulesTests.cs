@@ -98,6 +98,46 @@ namespace BidWhist.Tests
         }
 
         [Fact]
+        public void TheOtherTeamReachingSevenEndsTheGame()
+        {
+            ArrayR<Player> players = new ArrayR<Player>(0, 4);
+            for (int i = 0; i < 4; i++)
+                players.Add(new Player(new Point(0, 1), "P" + i));
+            players[0].AddTeamScore(6);
+            players[2].AddTeamScore(6);
+            players[1].BidInterface.SetBids(BidType.BookFour, BidType.DirUptown, BidType.TrumpSpade);
+            for (int book = 0; book < 13; book++)
+                players[book < 5 ? 1 : 0].SetNewBookWon();   // set: the other team takes 8 books
+
+            WinningAnim anim = new WinningAnim(null, players, 1, 3);
+            Player winner1, winner2;
+            anim.GetGameWinners(out winner1, out winner2);
+            Assert.True(anim.IsGameOver);
+            Assert.Equal(new[] { players[0], players[2] }, new[] { winner1, winner2 });
+        }
+
+        [Fact]
+        public void APressOrAStepWithNoButtonHoveredKeepsTheBid()
+        {
+            BidInterface bid = new BidInterface(0, 0, 0);
+            bid.SetBidMode(BidMode.SelectBookAndDir);
+            bid.SetBids(BidType.BookFive, BidType.DirUptown);
+
+            // A press away from every button leaves the chosen book and direction.
+            Assert.False(bid.PressButton(new Vector2(-5000, -5000)));
+            BidType books, direction;
+            bid.GetBids(out books, out direction);
+            Assert.Equal(new[] { BidType.BookFive, BidType.DirUptown }, new[] { books, direction });
+
+            // From no button, left goes to the last button and right to the first.
+            System.Threading.Tasks.Task<BidType> prev = System.Threading.Tasks.Task.Run(() => bid.PrevButton());
+            Assert.True(prev.Wait(2000));
+            Assert.Equal(BidType.Pass, prev.Result);
+            bid.ResetOverButton();
+            Assert.Equal(BidType.BookThree, bid.NextButton(false));
+        }
+
+        [Fact]
         public void TheAIBidsOnAKnownHand()
         {
             Player player = new Player(new Point(0, 1), "AI");

@@ -120,8 +120,9 @@ namespace BidWhist.Tests
             }
         }
 
-        [Fact]
-        public void ANetworkRoundEndsTheSameOnBothCopies()
+        /// <summary>Runs the test once the host has started the game with one joined client, whose
+        /// table stands for its own copy's.</summary>
+        static void InNetworkGame(Action<GameHost, NetworkSession, GameplayScreen, PlayTable, PlayTable> test)
         {
             using (GameHost host = new GameHost())
             {
@@ -132,38 +133,83 @@ namespace BidWhist.Tests
                     Assert.True(host.RunUntil(() => host.Top<GameplayScreen>() != null, 10));
                     client.Update();
                     GameplayScreen gameplay = host.Top<GameplayScreen>();
-                    PlayTable hostTable = (PlayTable)GameHost.Field(gameplay, "playTable");
                     PlayTable clientTable = new PlayTable(host.Screens, client, PlayerIndex.One);
                     clientTable.PrepareStartGame();
-
-                    TimeSpan step = TimeSpan.FromSeconds(0.25), total = TimeSpan.Zero;
-                    for (int i = 0; i < 40000 && !(RoundOver(hostTable) && RoundOver(clientTable)); i++)
-                    {
-                        total += step;
-                        HostSession(host).Update();
-                        if (!RoundOver(hostTable)) gameplay.Update(new GameTime(total, step), false, false);
-                        client.Update();
-                        if (!RoundOver(clientTable)) clientTable.Update(0.25f);
-                        System.Threading.Thread.Sleep(1);
-                    }
-
-                    Assert.True(RoundOver(hostTable) && RoundOver(clientTable));
-                    Assert.Equal(Scores(hostTable), Scores(clientTable));
-
-                    // Voice settings, from the pause menu: muting the other gamer is sent to it.
-                    host.Screens.AddScreen(new VoiceSettingsScreen(HostSession(host), hostTable.GetMutedGamer, hostTable.MuteGamer), PlayerIndex.One);
-                    host.Top<VoiceSettingsScreen>().HandleInput(GameHost.Press(Keys.Enter));
-                    bool mutedByHim = false, mutedByMe;
-                    Assert.True(host.RunUntil(() =>
-                    {
-                        client.Update();
-                        clientTable.Update(0.02f);
-                        clientTable.GetMutedGamer(client.Host.Id, out mutedByHim, out mutedByMe);
-                        return mutedByHim;
-                    }, 5));
+                    test(host, client, gameplay, (PlayTable)GameHost.Field(gameplay, "playTable"), clientTable);
                     clientTable.Dispose();
                 }
             }
+        }
+
+        [Fact]
+        public void ANetworkRoundEndsTheSameOnBothCopies()
+        {
+            InNetworkGame((host, client, gameplay, hostTable, clientTable) =>
+            {
+                TimeSpan step = TimeSpan.FromSeconds(0.25), total = TimeSpan.Zero;
+                for (int i = 0; i < 40000 && !(RoundOver(hostTable) && RoundOver(clientTable)); i++)
+                {
+                    total += step;
+                    HostSession(host).Update();
+                    if (!RoundOver(hostTable)) gameplay.Update(new GameTime(total, step), false, false);
+                    client.Update();
+                    if (!RoundOver(clientTable)) clientTable.Update(0.25f);
+                    System.Threading.Thread.Sleep(1);
+                }
+
+                Assert.True(RoundOver(hostTable) && RoundOver(clientTable));
+                Assert.Equal(Scores(hostTable), Scores(clientTable));
+
+                // Voice settings, from the pause menu: muting the other gamer is sent to it.
+                host.Screens.AddScreen(new VoiceSettingsScreen(HostSession(host), hostTable.GetMutedGamer, hostTable.MuteGamer), PlayerIndex.One);
+                host.Top<VoiceSettingsScreen>().HandleInput(GameHost.Press(Keys.Enter));
+                bool mutedByHim = false, mutedByMe;
+                Assert.True(host.RunUntil(() =>
+                {
+                    client.Update();
+                    clientTable.Update(0.02f);
+                    clientTable.GetMutedGamer(client.Host.Id, out mutedByHim, out mutedByMe);
+                    return mutedByHim;
+                }, 5));
+            });
+        }
+
+        [Fact]
+        public void TwoCardsQueuedFromOneSeatArePlayedOnePerTurn()
+        {
+            InNetworkGame((host, client, gameplay, hostTable, clientTable) =>
+            {
+                // The other copy plays until the tricks begin; then two of its cards arrive at once.
+                Player seat = null;
+                int before = 0;
+                TimeSpan step = TimeSpan.FromSeconds(0.25), total = TimeSpan.Zero;
+                for (int i = 0; i < 40000 && (seat == null || seat.NumCards == before); i++)
+                {
+                    total += step;
+                    HostSession(host).Update();
+                    gameplay.Update(new GameTime(total, step), false, false);
+                    client.Update();
+                    if (seat != null) continue;
+                    if (GameHost.Field(hostTable, "playPhase").ToString() != "Main")
+                    {
+                        clientTable.Update(0.25f);
+                        continue;
+                    }
+                    seat = ((ArrayR<Player>)GameHost.Field(hostTable, "players")).First(p => p.Gamer != null && !p.Gamer.IsLocal);
+                    before = seat.NumCards;
+                    Card[] cards = (Card[])GameHost.Field(hostTable, "cards");
+                    for (int c = 0; c < 2; c++)
+                    {
+                        PacketWriter writer = new PacketWriter();
+                        writer.Write((byte)3);   // PlaceCard
+                        writer.Write(Array.IndexOf(cards, seat.GetCard(c)));
+                        writer.Write(-1);
+                        client.LocalGamers[0].SendData(writer, SendDataOptions.ReliableInOrder);
+                    }
+                }
+
+                Assert.Equal(before - 1, seat.NumCards);
+            });
         }
 
         static bool RoundOver(PlayTable table) { return GameHost.Field(table, "state").ToString() == "RoundOver"; }

@@ -57,9 +57,12 @@ namespace BidWhist.Tests
         {
             using (GameHost host = new GameHost())
             {
+                TournamentGamer stale = new TournamentGamer(null);   // from an earlier tournament
+                TournamentComponent.AllGamers.Add(stale);
                 TournamentScreen screen = CreateTournament(host);
                 Assert.True(TournamentComponent.IsTournamentOn);
                 Assert.True(Lobby(screen).IsHost);
+                Assert.DoesNotContain(stale, TournamentComponent.AllGamers);
 
                 int lobby = (int)NetworkSessionMenu.NowPlaying.TournamentLobby;
                 AvailableNetworkSessionCollection found = Find(host, () => { }, Props(lobby));
@@ -109,6 +112,22 @@ namespace BidWhist.Tests
                 Assert.Equal(SessionTournamentType.Exclusive, TournamentComponent.CrtTourType);
                 Assert.True(host.RunUntil(() => { pump(); return TournamentComponent.AllGamers.Count == 2; }, 5));
                 Assert.Equal(2, other.AllGamers.Count);
+            }
+        }
+
+        [Fact]
+        public void BackFromAGameWithEveryLobbyFullANewLobbyIsOpened()
+        {
+            TournamentComponent.CrtTourId = 4242;
+            TournamentComponent.TournamentRound = 1;
+            using (GameHost host = new GameHost())
+            using (NetworkSession full = Finish(host, () => { }, NetworkSession.BeginCreate(NetworkSessionType.SystemLink,
+                new[] { new SignedInGamer("Bob", PlayerIndex.Two) }, 1, 0, Props((int)NetworkSessionMenu.NowPlaying.TournamentGame, 4242),
+                null, null), NetworkSession.EndCreate))
+            {
+                TournamentScreen screen = host.Open<TournamentScreen>(new LobbyBackgroundScreen(), new TournamentScreen(NetworkSessionType.SystemLink));
+                Assert.True(host.RunUntil(() => { full.Update(); return Lobby(screen) != null; }, 20));
+                Assert.True(Lobby(screen).IsHost);
             }
         }
 

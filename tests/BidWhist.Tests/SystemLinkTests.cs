@@ -186,6 +186,7 @@ namespace BidWhist.Tests
                 for (int i = 0; i < 40000 && (seat == null || seat.NumCards == before); i++)
                 {
                     total += step;
+                    System.Threading.Thread.Sleep(1);   // time for the packets between the copies
                     HostSession(host).Update();
                     gameplay.Update(new GameTime(total, step), false, false);
                     client.Update();

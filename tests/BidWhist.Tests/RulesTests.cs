@@ -73,18 +73,26 @@ namespace BidWhist.Tests
         /// <summary>The round's added scores: bidders, then the other team.</summary>
         static int[] Score(BidType suit, int biddersBooks)
         {
-            Player[] seats = new Player[4];
-            ArrayR<Player> players = new ArrayR<Player>(0, 4);
+            ArrayR<Player> seats = Seats();
+            Round(seats, suit, biddersBooks);
+            return new[] { seats[1].TeamScore, seats[0].TeamScore };
+        }
+
+        static ArrayR<Player> Seats()
+        {
+            ArrayR<Player> seats = new ArrayR<Player>(0, 4);
             for (int i = 0; i < 4; i++)
-            {
-                seats[i] = new Player(new Point(0, 1), "P" + i);
-                players.Add(seats[i]);
-            }
+                seats.Add(new Player(new Point(0, 1), "P" + i));
+            return seats;
+        }
+
+        /// <summary>A round bid by seat 1 (partner 3), the books split between the teams.</summary>
+        static WinningAnim Round(ArrayR<Player> seats, BidType suit, int biddersBooks)
+        {
             seats[1].BidInterface.SetBids(BidType.BookFour, BidType.DirUptown, suit);
             for (int book = 0; book < 13; book++)
                 seats[book < biddersBooks ? (book % 2 == 0 ? 1 : 3) : (book % 2 == 0 ? 0 : 2)].SetNewBookWon();
-            new WinningAnim(null, players, 1, 3);
-            return new[] { seats[1].TeamScore, seats[0].TeamScore };
+            return new WinningAnim(null, seats, 1, 3);
         }
 
         [Fact]
@@ -100,16 +108,10 @@ namespace BidWhist.Tests
         [Fact]
         public void TheOtherTeamReachingSevenEndsTheGame()
         {
-            ArrayR<Player> players = new ArrayR<Player>(0, 4);
-            for (int i = 0; i < 4; i++)
-                players.Add(new Player(new Point(0, 1), "P" + i));
+            ArrayR<Player> players = Seats();
             players[0].AddTeamScore(6);
             players[2].AddTeamScore(6);
-            players[1].BidInterface.SetBids(BidType.BookFour, BidType.DirUptown, BidType.TrumpSpade);
-            for (int book = 0; book < 13; book++)
-                players[book < 5 ? 1 : 0].SetNewBookWon();   // set: the other team takes 8 books
-
-            WinningAnim anim = new WinningAnim(null, players, 1, 3);
+            WinningAnim anim = Round(players, BidType.TrumpSpade, 5);   // set: the other team takes 8 books
             Player winner1, winner2;
             anim.GetGameWinners(out winner1, out winner2);
             Assert.True(anim.IsGameOver);

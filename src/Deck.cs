@@ -34,7 +34,7 @@ namespace BidWhist {
 		public Deck(float x, float y) {
 			// Capacity starts at 54, room for a full pack plus two jokers, though BuildDeck
 			// resizes to whatever array it is given.
-			cards = new ArrayR<Card>(0, 54);
+			cards = new ArrayR<Card>(0, Card.TotalNumCards);
 			// Zero animation time places the deck at once, so x and y are set before any card is
 			// added.
 			TranslateTo(x, y, 0.0f);

@@ -365,11 +365,11 @@ namespace BidWhist
 			/// </summary>
 			public bool NewComputeBid(out BidType bookBid, out BidType dirBid, out CardSuit trumpSuit)
 			{				
-				int dumpingNCardsPerPlayerr = 4;
-				AISuitProp[,] resultDownProps = new AISuitProp[dumpingNCardsPerPlayerr, 2];  //"0" if no trump suit, "1" if it has trump suit
-				AISuitProp[,] resultUpProps = new AISuitProp[dumpingNCardsPerPlayerr, 2];
+				int numSuits = (int)CardSuit.Num;
+				AISuitProp[,] resultDownProps = new AISuitProp[numSuits, 2];  //"0" if no trump suit, "1" if it has trump suit
+				AISuitProp[,] resultUpProps = new AISuitProp[numSuits, 2];
 
-				for (int iSuit = 0; iSuit < dumpingNCardsPerPlayerr; iSuit++) {
+				for (int iSuit = 0; iSuit < numSuits; iSuit++) {
 					LinkedList<Card> list = Lists[iSuit];
 					// iUpDown: 0 is uptown with trump, 1 is uptown without, 2 is downtown with
 					// trump, 3 is downtown without. Each call writes to column 1 or 0 of the
@@ -408,7 +408,7 @@ namespace BidWhist
 					}
 
 					int totalBooksNoTrump = 0, totalContNoTrump = 0;
-					for (int iSuit = 0; iSuit < dumpingNCardsPerPlayerr; iSuit++) {
+					for (int iSuit = 0; iSuit < numSuits; iSuit++) {
 						totalBooksNoTrump += testResults[iSuit, AISuitProp.IdxNoTrump].NumBooks;
 						totalContNoTrump += testResults[iSuit, AISuitProp.IdxNoTrump].NumContiguous;
 					}
@@ -416,7 +416,7 @@ namespace BidWhist
 					//Calculate the best suit possible among the 4 possibles
 					int bestBooks = -1, bestCont = -1;
 					CardSuit bestTrumpSuit = CardSuit.None;
-					for (int iSuit = 0; iSuit < dumpingNCardsPerPlayerr; iSuit++) {
+					for (int iSuit = 0; iSuit < numSuits; iSuit++) {
 						int books = testResults[iSuit, AISuitProp.IdxTrump].NumBooks;
 						int cont = testResults[iSuit, AISuitProp.IdxTrump].NumContiguous;
 						if ((bestBooks < books) || ((bestBooks == books) && (bestCont < cont))) {
@@ -501,7 +501,7 @@ namespace BidWhist
 					cardNode = li.First;
 					// Downtown ranks values 0..12 from lowest upward, so the lists are already
 					// best-first.
-					for (iValue = 0; iValue < 13; iValue++) {
+					for (iValue = 0; iValue < (int)CardValue.Num; iValue++) {
 						cardValue = (CardValue)iValue;
 						if (cardNode != null && cardNode.Value.Value == cardValue) {
 							valuesPlayer.AddLast(cardValue);
@@ -691,7 +691,7 @@ namespace BidWhist
 				} else {	//We didn't find the follow suit here
 
 					//Skip Joker cards here!
-					const int NumSuits = 4;
+					const int NumSuits = (int)CardSuit.Num;
 					AISuitProp bestProp = new AISuitProp(0, 0, CardValue.None);	
 					int iBestSuit = -1;
 					for (int iSuit = 0; iSuit < NumSuits; iSuit++) {
@@ -747,7 +747,7 @@ namespace BidWhist
 					//First priority: Jokers (except logically if trumpSuit == None and UseJokersInNoTrump==true)
 					if (NumJokers > 0) return ListAll.First.Value;
 
-					for (int i = 0; i < 4; i++) {
+					for (int i = 0; i < (int)CardSuit.Num; i++) {
 						LinkedList<Card> li = Lists[i];
 						if (li.Count == 0 || i == (int)trumpSuit) continue;
 						if (listChosen == null)
@@ -963,13 +963,13 @@ namespace BidWhist
 
 
 			//Create cards
-			int numCardSuits = 4;
-			int numCardsPerSuit = 13;
+			int numCardSuits = (int)CardSuit.Num;
+			int numCardsPerSuit = (int)CardValue.Num;
 
 			// Layout: suit * 13 + value for the 52 suit cards. Then the big joker at Length-2 and
 			// the little joker at Length-1. GetCardIndex and GetCardFromSuitAndValue assume this.
-			cards = new Card[4 * 13 + 2];
-			renderCards = new Card[4 * 13 + 2];
+			cards = new Card[Card.TotalNumCards];
+			renderCards = new Card[Card.TotalNumCards];
 
 			playedValues = new LinkedList<CardValue>[numCardSuits];
 			for (int iSuit = 0; iSuit < numCardSuits; iSuit++) {
@@ -987,7 +987,7 @@ namespace BidWhist
 				renderCards[cards.Length - iJoker] = card;
 			}
 
-			selectedCards = new ArrayR<Card>(0, 6);
+			selectedCards = new ArrayR<Card>(0, KittyOrSpread.TotalNumKittyCards);
 			stockDeck = new Deck(0, 0);
 			kittyOrSpread = new KittyOrSpread();
 			players = new ArrayR<Player>(0, NumPlayers);
@@ -1485,7 +1485,7 @@ namespace BidWhist
 
 							// The deal goes round the seats and then puts one card into the kitty
 							// each lap until the kitty holds 6.
-							if (tempNextPlayerIdx + 1 < players.Count || kittyOrSpread.NumCards < 6)
+							if (tempNextPlayerIdx + 1 < players.Count || kittyOrSpread.NumCards < KittyOrSpread.TotalNumKittyCards)
 								tempNextPlayerIdx++;
 							else
 								tempNextPlayerIdx = 0;
@@ -1588,7 +1588,7 @@ namespace BidWhist
 		private int GetCardIndex(Card card)
 		{
 			if (card.Suit != CardSuit.Varies)
-				return (int)card.Value + (int)card.Suit * 13;
+				return (int)card.Value + (int)card.Suit * (int)CardValue.Num;
 			else {
 				if (card.Value == CardValue.JokerBig) return cards.Length-2;
 				if (card.Value == CardValue.JokerLittle) return cards.Length-1;
@@ -1601,7 +1601,7 @@ namespace BidWhist
 			if (suit == CardSuit.Varies) {
 				if (value == CardValue.JokerBig) return cards[cards.Length - 2]; else return cards[cards.Length - 1];
 			} else
-				return cards[(int)value + (int)suit * 13];
+				return cards[(int)value + (int)suit * (int)CardValue.Num];
 		}
 
 		private BidInterface GetHighestBidding()
@@ -1702,7 +1702,7 @@ namespace BidWhist
 							else {
 								// The first book needs exactly six selected cards plus a click
 								// inside clickArea.
-								if (selectedCards.Count == 6 && clickArea.IsPointInside(mousePos.X, mousePos.Y)) {
+								if (selectedCards.Count == KittyOrSpread.TotalNumKittyCards && clickArea.IsPointInside(mousePos.X, mousePos.Y)) {
 									PlaceFirstBook(crtPlayerIdx, true);
 								}
 							}
@@ -1801,7 +1801,7 @@ namespace BidWhist
 					}
 
 					if (input.IsNewButtonPress(Buttons.A, playerIndex, out dummy) || input.IsNewKeyPress(Keys.Space, playerIndex, out dummy))
-						if (selectedCards.Count == 6) PlaceFirstBook(crtPlayerIdx, true);
+						if (selectedCards.Count == KittyOrSpread.TotalNumKittyCards) PlaceFirstBook(crtPlayerIdx, true);
 
 				}
 				else {		//Card for the main phase
@@ -2150,7 +2150,7 @@ namespace BidWhist
 							if (nextBookCard != null && selectedCards.FindByValue(nextBookCard) < 0) selectedCards.Add(nextBookCard);
 							package.Used = true;
 						}
-						if (selectedCards.Count != 6)
+						if (selectedCards.Count != KittyOrSpread.TotalNumKittyCards)
 							Debug.Assert(false, string.Format("Wrong number of cards for first book: {0}", selectedCards.Count));
 						else
 							PlaceFirstBook(crtPlayerIdx, false);
@@ -2380,7 +2380,7 @@ namespace BidWhist
 			AIHandProperties aiProp = new AIHandProperties(aiPlayerIdx, aiPlayer);
 
 			selectedCards.Clear();
-			aiProp.GetDumpCards(dirBid, trumpSuit, selectedCards, 6);
+			aiProp.GetDumpCards(dirBid, trumpSuit, selectedCards, KittyOrSpread.TotalNumKittyCards);
 		}
 
 		private Card AIChoosePlaceCard(int aiPlayerIdx)

@@ -128,7 +128,7 @@ namespace BidWhist
 
             ResetAbandon();
 
-            cards = new ArrayR<Card>(0, 12);
+            cards = new ArrayR<Card>(0, PlayTable.NumCardsPerPlayer);
 
             // posView is centred on the table with Y up; e.g. (1,0) gives (VirtWidthOver2, 0).
             // posScreen has a top-left origin with Y down, so (1,0) gives the right edge at

@@ -140,8 +140,7 @@ namespace BidWhist
 		/// </summary>
 		public int GetPackedBids()
 		{
-			int pack = ((int)bookBid << 16) | ((int)dirBid << 8) | (int)suitBid;
-			return pack;
+			return ((int)bookBid << 16) | ((int)dirBid << 8) | (int)suitBid;
 		}
 
 		public void SetPackedBids(int pack)

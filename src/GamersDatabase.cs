@@ -26,24 +26,20 @@ namespace BidWhist
 
         public string GetBriefInfo(float size, SpriteFont font, bool isHost)
         {
-            string info = isHost ? Gamertag + Resources.HostSuffix : Gamertag;
-
-            return info;
+            return isHost ? Gamertag + Resources.HostSuffix : Gamertag;
         }
 
         public string ToXML()
         {
             // Fields are written in this fixed order with two-letter tags. The gamertag is placed
             // inside double quotes exactly as it is.
-            string str = "<TG>\"" + Gamertag + "\"</TG>" + 
+            return "<TG>\"" + Gamertag + "\"</TG>" + 
                          "<RK>" + Rank.ToString() + "</RK>" +
                          "<NP>" + NumPlayed.ToString() + "</NP>" +
                          "<NW>" + NumWon.ToString() + "</NW>" +
                          "<NA>" + NumAbandoned.ToString() + "</NA>" +
                          "<NS>" + NumSessions.ToString() + "</NS>" +
                          "<NH>" + NumHostings.ToString() + "</NH>";
-
-            return str;
         }
     }
 

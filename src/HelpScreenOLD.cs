@@ -345,7 +345,7 @@ namespace BidWhist
 
             SpriteFont font = ga.MenuFont;
             float transitionOffset = (float)System.Math.Pow(TransitionPosition, 2);
-            float firstTextPos = (int)ScreenState == (int)ScreenState.TransitionOn 
+            float firstTextPos = ScreenState == ScreenState.TransitionOn 
                     ? -transitionOffset * 256 
                     : transitionOffset * 512;
             // Text is vertically centred on the first menu entry row at y 150, which matches

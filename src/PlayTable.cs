@@ -1109,7 +1109,7 @@ namespace BidWhist
 								foreach (SignedInGamer gamer in gamers) {
 									if (controllingPlayerIndex.HasValue) {
 										if (gamer.PlayerIndex == controllingPlayerIndex.Value) {
-											player = new Player(PlayersPos[(int)iPlayer], gamer);
+											player = new Player(PlayersPos[iPlayer], gamer);
 											retrieved = true;
 											break;
 										}
@@ -1119,11 +1119,11 @@ namespace BidWhist
 								gamertag = ex.Message;
 							}
 							if (!retrieved)
-								player = new Player(PlayersPos[(int)iPlayer], Resources.HumanPlayer);
+								player = new Player(PlayersPos[iPlayer], Resources.HumanPlayer);
 						}
 						else {
 							gamertag = string.Format(Resources.AIPlayer, idxAI++);
-							player = new Player(PlayersPos[(int)iPlayer], gamertag);
+							player = new Player(PlayersPos[iPlayer], gamertag);
 						}
 						players.Add(player);
 					}
@@ -1607,8 +1607,7 @@ namespace BidWhist
 		private BidInterface GetHighestBidding()
 		{
 			Player player = players[wonBidPlayerIdx];
-			BidInterface bidIntf = player.BidInterface;
-			return bidIntf;
+			return player.BidInterface;
 		}
 
 		private int GetTeamMatePlayerIndex(int playerIdx)
@@ -2025,7 +2024,7 @@ namespace BidWhist
 			LocalNetworkGamer localGamer = LocalGamer;
 
 			PlayerPackage.DescFlag descFlag = wantToPlay ? PlayerPackage.DescFlag.WantToPlay : PlayerPackage.DescFlag.CancelPlay;
-			PlayerPackage pack = new PlayerPackage(descFlag, (int)localGamer.Id, 0);
+			PlayerPackage pack = new PlayerPackage(descFlag, localGamer.Id, 0);
 
 			pack.WritePackage(packetWriter);
 			localGamer.SendData(packetWriter, SendDataOptions.ReliableInOrder, networkSession.Host);
@@ -2044,7 +2043,7 @@ namespace BidWhist
 			if (!IsMultiplayer) return;
 			LocalNetworkGamer localGamer = LocalGamer;
 
-			PlayerPackage pack = new PlayerPackage(PlayerPackage.DescFlag.QueryCurrentState, (int)localGamer.Id, 0);
+			PlayerPackage pack = new PlayerPackage(PlayerPackage.DescFlag.QueryCurrentState, localGamer.Id, 0);
 			pack.WritePackage(packetWriter);
 
 			NetworkGamer host = networkSession.Host;
@@ -2245,7 +2244,7 @@ namespace BidWhist
 					else
 						localGamer.EnableSendVoice(gamer, true);
 
-					PlayerPackage pp = new PlayerPackage(PlayerPackage.DescFlag.Mute, (int)localGamer.Id, mute ? 0 : 1);
+					PlayerPackage pp = new PlayerPackage(PlayerPackage.DescFlag.Mute, localGamer.Id, mute ? 0 : 1);
 					pp.WritePackage(packetWriter);
 					localGamer.SendData(packetWriter, SendDataOptions.ReliableInOrder, gamer);
 				}

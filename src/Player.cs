@@ -582,8 +582,7 @@ namespace BidWhist
 
         public Vector2 GetTimerPos()
         {
-            Vector2 v = GetLocalPos(TimerPos, TimerPos);
-            return v;
+            return GetLocalPos(TimerPos, TimerPos);
         }
 
         public Vector2 GetPicPos()

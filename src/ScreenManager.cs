@@ -201,7 +201,7 @@ namespace BidWhist
             viewMatrix = Matrix.CreateLookAt(new Vector3(0, 0, 1f), Vector3.Zero, new Vector3(0f, 1, 0));
             // The orthographic volume is exactly the virtual resolution, so one world unit is one
             // virtual pixel and the origin is the screen centre.
-            projMatrix = Matrix.CreateOrthographic((float)Resolution.VirtWidth, (float)Resolution.VirtHeight, ZNear, ZFar);
+            projMatrix = Matrix.CreateOrthographic(Resolution.VirtWidth, Resolution.VirtHeight, ZNear, ZFar);
 
             // Key light comes from above and in front; lighting expects unit vectors, hence the
             // Normalize calls.

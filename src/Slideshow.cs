@@ -34,8 +34,7 @@ namespace BidWhist
             /// </summary>
             public float GetFadeTransparency(float crtTime)
             {
-                float a = (TimeOnScreen - crtTime) / TransitionTime;
-                return a;
+                return (TimeOnScreen - crtTime) / TransitionTime;
             }
             public float GetTimeBeforeStartFade()
             {

@@ -193,8 +193,7 @@ namespace BidWhist
             // Centres the fan on pos. Example: 3 cards at 61 apart give offsets 61, 0 and -61
             // along norm.
             float dist = distBetweenCards * ((cards.Count - 1) * 0.5f - indexCard);
-            Vector2 p = pos + dist * norm;
-            return p;
+            return pos + dist * norm;
         }
         #endregion
 

@@ -975,8 +975,7 @@ namespace BidWhist
         {
             if (lobbySession == null)
                 return null;
-            TournamentGamer tourGamer = TournamentComponent.FindTournamentGamerById(lobbySession.LocalGamers[0].Id);
-            return tourGamer;
+            return TournamentComponent.FindTournamentGamerById(lobbySession.LocalGamers[0].Id);
         }
 
         PacketWriter GetPacketWriter()
@@ -986,8 +985,7 @@ namespace BidWhist
 
         int PackCommand(byte gamerLobbyId, byte gameRoomId, byte createFlag, byte numGamers)
         {
-            int command = (gamerLobbyId << 24) | (gameRoomId << 16) | (createFlag << 8) | numGamers;
-            return command;
+            return (gamerLobbyId << 24) | (gameRoomId << 16) | (createFlag << 8) | numGamers;
         }
 
         void UnpackCommand(int command, out byte gamerLobbyId, out byte gameRoomId, out byte createFlag, out byte numGamers)
@@ -1159,7 +1157,6 @@ namespace BidWhist
             int numForced = 0;
 
             int k = 0;
-            int rowPos = 0;
             for (int i = 0; i < list.Count; i++)
             {
                 TournamentGamer tourGamer = list[i];

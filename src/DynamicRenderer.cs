@@ -95,11 +95,11 @@ namespace BidWhist
             // The vertex number is cast to ushort. Values 0..2047 fit.
             indices[idxIndex] = (ushort)idxVertex;
         }
-        public void InsertIndices(int idxStratIndex, int idxVertex1, int idxVertex2, int idxVertex3)
+        public void InsertIndices(int idxStartIndex, int idxVertex1, int idxVertex2, int idxVertex3)
         {
-            indices[idxStratIndex] = (ushort)idxVertex1;
-            indices[idxStratIndex + 1] = (ushort)idxVertex2;
-            indices[idxStratIndex + 2] = (ushort)idxVertex3;
+            indices[idxStartIndex] = (ushort)idxVertex1;
+            indices[idxStartIndex + 1] = (ushort)idxVertex2;
+            indices[idxStartIndex + 2] = (ushort)idxVertex3;
         }
 
         #endregion

@@ -51,14 +51,14 @@ namespace BidWhist
         /// </summary>
         public static GamerInfo GetGamerInfo(NetworkGamer gamer)
         {
-            string Gamertag = gamer.Gamertag;
+            string gamertag = gamer.Gamertag;
 
             foreach (GamerInfo info in gamersInfo)
             {
-                if (info.Gamertag == Gamertag) return info;
+                if (info.Gamertag == gamertag) return info;
             }
 
-            return new GamerInfo(Gamertag, 0, 0, 0, 0, 0, 0);
+            return new GamerInfo(gamertag, 0, 0, 0, 0, 0, 0);
         }
 
         static ArrayR<GamerInfo> gamersInfo = new ArrayR<GamerInfo>(0, 64);

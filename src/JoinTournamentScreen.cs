@@ -114,10 +114,10 @@ namespace BidWhist
             else
                 transitionOffset *= 512;
 
-            int mennuEntriesPerLine = 2;
+            int menuEntriesPerLine = 2;
             // There are two columns, each half the screen wide; the first is centered at a quarter
             // of the width.
-            int entryOffset = Resolution.VirtWidth / mennuEntriesPerLine;
+            int entryOffset = Resolution.VirtWidth / menuEntriesPerLine;
             int lineHeight = ScreenManager.MenuFont.LineSpacing;
 
             // Start at Y = 150; Each X value is generated per entry
@@ -139,7 +139,7 @@ namespace BidWhist
 
                 // Entries fill left to right. After the second column, position returns to the
                 // first column one line lower.
-                if ((c + 1) < mennuEntriesPerLine)
+                if ((c + 1) < menuEntriesPerLine)
                 {
                     c++;
                     position.X += entryOffset;
@@ -147,7 +147,7 @@ namespace BidWhist
                 else
                 {
                     c = 0;
-                    position.X -= (mennuEntriesPerLine - 1) * entryOffset;
+                    position.X -= (menuEntriesPerLine - 1) * entryOffset;
                     position.Y += lineHeight;
                 }
             }

@@ -306,11 +306,11 @@ namespace BidWhist
             // Draw the control signifying a player, and whether
             SpriteBatch spriteBatch = ScreenManager.SpriteBatch;
             SpriteFont menuFont = ScreenManager.MenuFont;
-            const float kybtn = 28f;
+            const float iconWidth = 28f;
             GamerInfo gamerInfo = GamersDatabase.GetGamerInfo(gamer);
             // Two button-widths (the ready and voice icons) are taken from the width before the
             // info is fitted, so text and icons share the entry width.
-            string text = gamerInfo.GetBriefInfo(maxWidth - 2 * kybtn, menuFont, gamer.IsHost);
+            string text = gamerInfo.GetBriefInfo(maxWidth - 2 * iconWidth, menuFont, gamer.IsHost);
             Color gamerColor;
 
             // While the host has someone highlighted, only that entry shows red with the remove
@@ -331,7 +331,7 @@ namespace BidWhist
             // Draw the background rectangle.
             spriteBatch.Draw(myTexture, position, GamerEntryRct, gamerColor, 0,
                             new Vector2(0, 15), new Vector2(1, 1.4f), SpriteEffects.None, 0);
-            Vector2 origin = new Vector2(0, kybtn / 2);
+            Vector2 origin = new Vector2(0, iconWidth / 2);
 
             //  Move time to 'Ready' text
             position.X += 8;
@@ -346,7 +346,7 @@ namespace BidWhist
             }
 
             // Draw the speaks next to the player's name. This is empty, red or yellow
-            position.X += kybtn;
+            position.X += iconWidth;
             if (gamer.IsMutedByLocalUser)
             {
                 texture = AssetsLibrary.GetTexture(AssetsLibrary.Textures.Chat_Mute);
@@ -367,7 +367,7 @@ namespace BidWhist
             }
 
             // Draw the gamer's brief info, in particular the gamertag
-            position.X += kybtn;
+            position.X += iconWidth;
             // Half the text height is the origin so the text is vertically centred on the same
             // line as the icons.
             float ySpriteOrigin = menuFont.MeasureString(text).Y * .5f;

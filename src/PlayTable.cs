@@ -1056,7 +1056,7 @@ namespace BidWhist
 					// gamers who have left are skipped without using up a seat or a position.
 					// gamer.Tag records the seat so that later packages and departures can be
 					// mapped back.
-					int idxSartPos = 0;
+					int idxStartPos = 0;
 
 					//Connected human players
 					int idxPlayer = 0;
@@ -1066,13 +1066,13 @@ namespace BidWhist
 						NetworkGamer gamer = networkSession.FindGamerById(ticket.GamerId);
 						Player player;
 						if (gamer != null) {
-							player = new Player(PlayersPos[idxSartPos], gamer);
+							player = new Player(PlayersPos[idxStartPos], gamer);
 							players.Add(player);
 							gamer.Tag = idxPlayer;
 							if (gamer.IsLocal) {
 								localPlayer = player;
 							}
-							idxSartPos = idxSartPos == PlayersPos.Length - 1 ? 0 : idxSartPos + 1;
+							idxStartPos = idxStartPos == PlayersPos.Length - 1 ? 0 : idxStartPos + 1;
 							idxPlayer++;
 						}
 						nodeTicket = nodeTicket.Next;
@@ -1080,9 +1080,9 @@ namespace BidWhist
 
 					//AI players
 					for (int idxAIPlayer = 1; idxPlayer < NumPlayers; idxPlayer++, idxAIPlayer++) {
-						Player player = new Player(PlayersPos[idxSartPos], string.Format(Resources.AIPlayer, idxAIPlayer));
+						Player player = new Player(PlayersPos[idxStartPos], string.Format(Resources.AIPlayer, idxAIPlayer));
 						players.Add(player);
-						idxSartPos = idxSartPos == PlayersPos.Length - 1 ? 0 : idxSartPos + 1;
+						idxStartPos = idxStartPos == PlayersPos.Length - 1 ? 0 : idxStartPos + 1;
 					}
 
 					// Built once per table from the gamers present at the first game. Gamers who

@@ -286,9 +286,9 @@ namespace BidWhist
                     {
                         if (removeOrSpectate == 0)
                         {
-                            MessageBoxScreen confirmRemoveCustomerMessageBox =
+                            MessageBoxScreen confirmRemoveGamerMessageBox =
                                 new MessageBoxScreen(Resources.ConfirmRemoveGamer);
-                            confirmRemoveCustomerMessageBox.Accepted += delegate
+                            confirmRemoveGamerMessageBox.Accepted += delegate
                             {
                                 if (lobbySession != null)
                                 {
@@ -301,7 +301,7 @@ namespace BidWhist
                                 }
                                 selectedGamertag = null;
                             };
-                            ScreenManager.AddScreen(confirmRemoveCustomerMessageBox, ControllingPlayer);
+                            ScreenManager.AddScreen(confirmRemoveGamerMessageBox, ControllingPlayer);
                         }
                         else
                         {

@@ -42,17 +42,16 @@ namespace BidWhist
 
                 // Update the label
                 VoiceSettingsScreen vss = screen as VoiceSettingsScreen;
-                bool mb, bm;
-                // mb means the remote gamer has muted this player; bm means this player has muted
-                // them. Only bm decides whether the action is Mute or Unmute.
-                vss.getMutedGamer(GamerId, out mb, out bm);
-                if (bm)
+                bool mutedByHim, mutedByMe;
+                // Only mutedByMe decides whether the action is Mute or Unmute.
+                vss.getMutedGamer(GamerId, out mutedByHim, out mutedByMe);
+                if (mutedByMe)
                 {
                     const string BeenMuted = "Muted by Me";
-                    if (mb) text = "Unmute (" + BeenMuted + " and Him)";
+                    if (mutedByHim) text = "Unmute (" + BeenMuted + " and Him)";
                     else text = "Unmute (" + BeenMuted + ")";
                 }
-                else if (mb) text = "Mute (Muted by Him)";
+                else if (mutedByHim) text = "Mute (Muted by Him)";
                 else text = "Mute";
             }
             public override void Draw(MenuScreen screen, bool isSelected, GameTime gameTime)
@@ -151,10 +150,10 @@ namespace BidWhist
         {
             MutedMenuEntry mme = sender as MutedMenuEntry;
 
-            bool mb, bm;
-            getMutedGamer(mme.GamerId, out mb, out bm);
-            bm = !bm;
-            muteGamer(mme.GamerId, bm);
+            bool mutedByHim, mutedByMe;
+            getMutedGamer(mme.GamerId, out mutedByHim, out mutedByMe);
+            mutedByMe = !mutedByMe;
+            muteGamer(mme.GamerId, mutedByMe);
         }
         #endregion
     }

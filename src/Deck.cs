@@ -68,7 +68,7 @@ namespace BidWhist {
 				randomIndices.ReplaceWithLast(i);
 			}
 			// An empty allCards array would leave no top card here.
-			cards.LastElement.SetIndexRender(1);
+			cards.LastElement.SetIndexRender(Card.IndexRender01Deck);
 		}
 
 		// Clear the deck
@@ -91,14 +91,14 @@ namespace BidWhist {
 			Card ret = cards.LastElement;
 			// The dealt card gets render index 2 while the new top card takes 1, so both can be
 			// drawn during the deal.
-			ret.SetIndexRender(2);
+			ret.SetIndexRender(Card.IndexRender02DeckDeal);
 			cards.RemLast(1);
 
 			// LastElement may be null once the deck is emptied; the null check covers dealing the
 			// last card.
 			Card c = cards.LastElement;
 			if (c != null)
-				c.SetIndexRender(1);
+				c.SetIndexRender(Card.IndexRender01Deck);
 
 			return ret;
 		}
@@ -134,7 +134,7 @@ namespace BidWhist {
 				// A card added with animation keeps its old index until it lands, so the card
 				// below stays visible until then.
 				if (c.IndexRender != 1 && c.AnimOver) {
-					c.SetIndexRender(1);
+					c.SetIndexRender(Card.IndexRender01Deck);
 					// If there was another card, hide it...
 					if (cards.Count > 1) {
 						// Only the card just below the top is hidden; cards further down were

@@ -60,14 +60,14 @@ namespace BidWhist
                 int crtPos = numCards / 2;
                 float hor = crtPos * 2 == numCards ? -1 : 1;
                 cards.Add(card);
-                card.TranslateRotate(hor * (distOffset + (crtPos + 0.5f) * DistBetweenCards), 0, -200, 0, faceUp ? 0 : 180, MergeAnimTime);
+                card.TranslateRotate(hor * (distOffset + (crtPos + 0.5f) * DistBetweenCards), 0, Card.DefaultZ, 0, faceUp ? 0 : 180, MergeAnimTime);
                 
                 // Kitty cards all share render index 1; other cards stack from 30 upwards in
                 // arrival order.
                 if (mode == Mode.Kitty)
                     card.SetIndexRender(1);
                 else
-                    card.SetIndexRender(30 + cards.Count - 1);
+                    card.SetIndexRender(Card.IndexRender30BaseSpread + cards.Count - 1);
             }
             else
             {
@@ -78,12 +78,12 @@ namespace BidWhist
                 Vector2 offset = new Vector2(0, -46);
                 offset = Useful.TransformNormal(offset, ref matrix);
                 cards.Add(card);
-                card.TranslateRotate(offset.X, offset.Y, -200, angle, 0, MergeAnimTime);
+                card.TranslateRotate(offset.X, offset.Y, Card.DefaultZ, angle, 0, MergeAnimTime);
                 crtCardPosIdx++;
                 // Wraps to 0..3; after four cards it is back at the leader's seat, which the seat
                 // mapping below relies on.
-                crtCardPosIdx %= 4;
-                card.SetIndexRender(30 + cards.Count - 1);
+                crtCardPosIdx %= TotalNumPlayCards;
+                card.SetIndexRender(Card.IndexRender30BaseSpread + cards.Count - 1);
             }
         }
 

@@ -95,11 +95,10 @@ namespace BidWhist
 			}
 
 			/// <summary>
-			/// Declared wire size is nine bytes, but WritePackage emits one flag byte plus two
-			/// Int32 values, which is also nine bytes. SimulateEntireRound divides the packet
-			/// length by this value, so it must match what WritePackage writes.
+			/// SimulateEntireRound divides the packet length by this value, so it must match what
+			/// WritePackage writes.
 			/// </summary>
-			public const int SizeBytes = 1 + 1 + 1 + 1 + 1 + 1 + 1 + 1 + 1;    //flag + int(param1) + int(param2)
+			public const int SizeBytes = 1 + 4 + 4;    //flag + int(param1) + int(param2)
 
 			int playerIndex;
 
@@ -483,7 +482,7 @@ namespace BidWhist
 				// is checked for it.
 				if (direction == BidType.DirUptown) {
 					cardNode = li.Last;
-					for (iValue = PlayTable.NumCardsPerPlayer; iValue > 0; iValue--) {
+					for (iValue = (int)CardValue.King; iValue > 0; iValue--) {
 						cardValue = (CardValue)iValue;
 						if (cardNode != null && cardNode.Value.Value == cardValue) {
 							valuesPlayer.AddLast(cardValue);
@@ -574,8 +573,7 @@ namespace BidWhist
 				AISuitProp suitProp = new AISuitProp(nBooks, nCont, bestCardValue);
 
 				if (resultSuitProp != null) {
-					ref AISuitProp elem = ref resultSuitProp[suitIdx, withTrumpSuit ? 1 : 0];
-					elem = suitProp;
+					resultSuitProp[suitIdx, withTrumpSuit ? AISuitProp.IdxTrump : AISuitProp.IdxNoTrump] = suitProp;
 				}
 
 				return suitProp;
@@ -808,12 +806,9 @@ namespace BidWhist
 				LinkedList<Card> list = ListAll;
 				LinkedList<Card> cardsFromShortestSuit = new LinkedList<Card>();
 
-				Card card;
-
 				if (trumpSuit == CardSuit.None) {
 					if (dirBid == BidType.DirUptown) {
-						foreach (Card iCard in list) {
-							card = iCard;
+						foreach (Card card in list) {
 							if ((card.Suit != CardSuit.Varies) && (card.Value == CardValue.Ace)) continue;
 							if (card.Suit != BiggestSuit) {
 								resultCards.Add(card);
@@ -825,14 +820,13 @@ namespace BidWhist
 						// Downtown no-trump discards any leading jokers unconditionally, before
 						// the count check. Two jokers may therefore be added without checking
 						// numNeeded.
-						foreach (Card iCard in list) {
-							card = iCard;
+						foreach (Card card in list) {
 							if (card.Suit == CardSuit.Varies) resultCards.Add(card); else break;
 						}
 
 						LinkedListNode<Card> node = list.Last;
 						for (; node != null; node = node.Previous) {
-							card = node.Value;
+							Card card = node.Value;
 							if (card.Suit != BiggestSuit) {
 								resultCards.Add(card);
 								if (resultCards.Count == numNeeded) return;
@@ -842,8 +836,7 @@ namespace BidWhist
 					}
 				} else {
 					if (dirBid == BidType.DirUptown) {
-						foreach (Card iCard in list) {
-							card = iCard;
+						foreach (Card card in list) {
 							if ((card.Suit == CardSuit.Varies) || (card.Value == CardValue.Ace)) continue;
 							if (card.Suit != trumpSuit) {
 								resultCards.Add(card);
@@ -854,7 +847,7 @@ namespace BidWhist
 					} else {
 						LinkedListNode<Card> node = list.Last;
 						for (; node != null; node = node.Previous) {
-							card = node.Value;
+							Card card = node.Value;
 							if (card.Suit != trumpSuit) {
 								resultCards.Add(card);
 								if (resultCards.Count == numNeeded) return;
@@ -864,8 +857,7 @@ namespace BidWhist
 					}
 				}
 				//if we need more cards, add them from the shortest suit
-				foreach (Card iCard in cardsFromShortestSuit) {
-					card = iCard;
+				foreach (Card card in cardsFromShortestSuit) {
 					resultCards.Add(card);
 					if (resultCards.Count == numNeeded)
 						break;
@@ -1019,9 +1011,7 @@ namespace BidWhist
 
 		public void PrepareStartGame()
 		{
-			Card card;
-			foreach (Card iCard in cards) {
-				card = iCard;
+			foreach (Card card in cards) {
 				card.TranslateTo(0, Resolution.VirtHeight, 0);
 			}
 
@@ -1089,8 +1079,7 @@ namespace BidWhist
 					// join later get no mute entry, and FindMutedGamerIdx returns -1 for them.
 					if (mutedGamers == null) {
 						mutedGamers = new ArrayR<MutedGamer>(0, networkSession.AllGamers.Count);
-						foreach (NetworkGamer iGamer in networkSession.AllGamers) {
-							NetworkGamer gamer = iGamer as NetworkGamer;
+						foreach (NetworkGamer gamer in networkSession.AllGamers) {
 							if (gamer.IsLocal) continue;
 							mutedGamers.Add(new MutedGamer(gamer.Id));
 						}
@@ -1135,8 +1124,7 @@ namespace BidWhist
 			else {
 				//New round (but same game)
 				crtPlayerIdx = -1;
-				foreach (Player iPlayer in players) {
-					Player player = iPlayer;
+				foreach (Player player in players) {
 					player.ResetBooksWon();
 					player.RemAllCards();
 					player.BidInterface.Reset();
@@ -1297,9 +1285,8 @@ namespace BidWhist
 					Vector2 posToGo = playerGoBook.GetBooksWonAndTeamScorePos(true);
 					posToGo.X -= Resolution.VirtWidthOver2;
 					posToGo.Y = -(posToGo.Y - Resolution.VirtHeightOver2);
-					foreach (Card iCard in allCards) {
-						Card card = iCard;
-						card.TranslateRotate(posToGo.X, posToGo.Y, -200f, playerGoBook.GetLocalAngle(true), DefaultTransitionTime);
+					foreach (Card card in allCards) {
+						card.TranslateRotate(posToGo.X, posToGo.Y, Card.DefaultZ, playerGoBook.GetLocalAngle(true), DefaultTransitionTime);
 						card.SetScaleTransformation();
 					}
 					// Played values must be recorded before the spread is cleared, because
@@ -1507,8 +1494,7 @@ namespace BidWhist
 			else mergeSides = true;
 
 			bool allServed = true;
-			foreach (Player iPlayer in players) {
-				Player player = iPlayer;
+			foreach (Player player in players) {
 				if (!player.AllCardsAdded()) allServed = false;
 			}
 
@@ -2427,8 +2413,7 @@ namespace BidWhist
 				else {
 					//We still start when we have the tickets from all the PLAYING players (avoid spectators)
 					int numPlaying = 0;
-					foreach (NetworkGamer iGamerTour in networkSession.AllGamers) {
-						NetworkGamer gamerTour = iGamerTour;
+					foreach (NetworkGamer gamerTour in networkSession.AllGamers) {
 						if (!IsSpectator(gamerTour)) numPlaying++;
 					}
 					if (tickets.Count == numPlaying)
@@ -2551,8 +2536,7 @@ namespace BidWhist
 
 			//Update all
 			stockDeck.Update(dt);
-			foreach (Card iCard in cards) {
-				Card card = iCard;
+			foreach (Card card in cards) {
 				card.Update(dt);
 			}
 			return stayAlive;
@@ -2578,8 +2562,7 @@ namespace BidWhist
 			//Move selected card front to the front
 			Card selCard = CrtPlayer != null ? CrtPlayer.GetCard(crtCardIdx) : null;
 			
-			foreach (Card iCard in renderCards) {
-				Card card = iCard;
+			foreach (Card card in renderCards) {
 				if (card.IndexRender <= 0) break;
 				if (card != selCard) card.SendToDraw(dynRenderer, -1); else card.SendToDraw(dynRenderer, dt);
 			}

@@ -195,8 +195,8 @@ namespace BidWhist
             Vector3 toRot = ComputeCardPosAng(i, 0);
             float t = (withAnim) ? 0.4f : 0; // with/without animation
             float afterRot = localPlayer ? 0 : 180;
-            card.TranslateRotate(toRot.X, toRot.Y, -200, toRot.Z, afterRot, t);
-            card.SetIndexRender(10 + i);
+            card.TranslateRotate(toRot.X, toRot.Y, Card.DefaultZ, toRot.Z, afterRot, t);
+            card.SetIndexRender(Card.IndexRender10BaseHand + i);
             // The new card is already animating to its slot. Every other card is moved because the
             // count, and possibly their index, changed.
             RearrangeAll(localPlayer, i);
@@ -244,11 +244,8 @@ namespace BidWhist
         public void ShowAllCards()
         {
             LinkedList<Card> sorted = new LinkedList<Card>();
-            Card card;
-            foreach (var c in cards)
+            foreach (Card card in cards)
             {
-                card = c;
-
                 LinkedListNode<Card> ln = sorted.First;
                 for( ; ln != null; ln = ln.Next)
                     if (ln.Value.Value > card.Value)
@@ -267,15 +264,14 @@ namespace BidWhist
             Vector2 dir = new Vector2(relPos.Y, relPos.X);
             float afterRot = (relPos.Y < 1) ? -relPos.X * 90 : 180;
             float distInBetween = 59.4f;
-            foreach (var pl in sorted)
+            foreach (Card card in sorted)
             {
-                card = pl;
                 // Centres the row on origin. With 4 cards and 59.4 spacing the offsets are 89.1,
                 // 29.7, -29.7 and -89.1.
                 float dist = distInBetween * ((cards.Count - 1) * 0.5f - i);
                 Vector2 to = origin + dist * dir;
-                card.TranslateRotate(to.X, to.Y, -200, afterRot, 0, 0.4f);
-                card.SetIndexRender(10 + i);
+                card.TranslateRotate(to.X, to.Y, Card.DefaultZ, afterRot, 0, 0.4f);
+                card.SetIndexRender(Card.IndexRender10BaseHand + i);
                 i++;
             }
         }
@@ -639,8 +635,8 @@ namespace BidWhist
 
                 Card card = cards[i];
                 Vector3 toRot = ComputeCardPosAng(i, 0);
-                card.TranslateRotate(toRot.X, toRot.Y, -200, toRot.Z, afterRot, 0.4f);
-                card.SetIndexRender(10 + i);
+                card.TranslateRotate(toRot.X, toRot.Y, Card.DefaultZ, toRot.Z, afterRot, 0.4f);
+                card.SetIndexRender(Card.IndexRender10BaseHand + i);
             }
         }
 

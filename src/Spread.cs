@@ -175,9 +175,9 @@ namespace BidWhist
                 Card c = cards[i];
 
                 // Every card is repositioned because inserting shifts the indices of all cards.
-                c.TranslateRotate(p.X, p.Y, -200, angle, 0, HitRearrangeTime);
+                c.TranslateRotate(p.X, p.Y, Card.DefaultZ, angle, 0, HitRearrangeTime);
                 // Render order follows sorted position so higher cards draw over lower ones.
-                c.SetIndexRender(30 + i);
+                c.SetIndexRender(Card.IndexRender30BaseSpread + i);
             }
         }
         public void RemoveAllCards()

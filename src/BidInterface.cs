@@ -218,13 +218,11 @@ namespace BidWhist
 			for (; idx < maxIdx; idx++)
 			{
 				int bidIdx, bidIdxMax;
-				// These ranges are raw BidType values and must match the enum: 3 to 7 books, 10 to
-				// 12 directions, 20 to 23 trumps, 30 and 31 Bid and Pass.
-				if (idx == 0) { bidIdx = 3; bidIdxMax = 7; }
-				else if (idx == 1) { bidIdx = 10; bidIdxMax = 12; }
-				else if (idx == 2) { bidIdx = 30; bidIdxMax = 31; }
-				else if (idx == 3) { bidIdx = 20; bidIdxMax = 23; }
-				else { bidIdx = 10; bidIdxMax = 11; }
+				if (idx == 0) { bidIdx = (int)BidType.BookThree; bidIdxMax = (int)BidType.BookSeven; }
+				else if (idx == 1) { bidIdx = (int)BidType.DirUptown; bidIdxMax = (int)BidType.DirNoTrump; }
+				else if (idx == 2) { bidIdx = (int)BidType.Bid; bidIdxMax = (int)BidType.Pass; }
+				else if (idx == 3) { bidIdx = (int)BidType.TrumpDiamond; bidIdxMax = (int)BidType.TrumpSpade; }
+				else { bidIdx = (int)BidType.DirUptown; bidIdxMax = (int)BidType.DirDowntown; }
 				for (; bidIdx <= bidIdxMax; bidIdx++)
 				{
 					BidType bidButton = (BidType)bidIdx;
@@ -422,13 +420,13 @@ namespace BidWhist
 			{
 				int bidIdx, bidIdxMax;
 				BidType bidToTest;
-				if (idx == 0) { bidIdx = 3; bidIdxMax = 7; bidToTest = bookBid; }
-				else if (idx == 1) { bidIdx = 10; bidIdxMax = 12; bidToTest = dirBid; }
+				if (idx == 0) { bidIdx = (int)BidType.BookThree; bidIdxMax = (int)BidType.BookSeven; bidToTest = bookBid; }
+				else if (idx == 1) { bidIdx = (int)BidType.DirUptown; bidIdxMax = (int)BidType.DirNoTrump; bidToTest = dirBid; }
 				else
 				{
-					if (idx == 2) { bidIdx = 30; bidIdxMax = 31; }
-					else if (idx == 3) { bidIdx = 20; bidIdxMax = 23; }
-					else { bidIdx = 10; bidIdxMax = 11; }
+					if (idx == 2) { bidIdx = (int)BidType.Bid; bidIdxMax = (int)BidType.Pass; }
+					else if (idx == 3) { bidIdx = (int)BidType.TrumpDiamond; bidIdxMax = (int)BidType.TrumpSpade; }
+					else { bidIdx = (int)BidType.DirUptown; bidIdxMax = (int)BidType.DirDowntown; }
 					bidToTest = BidType.None;
 				}
 				for (; bidIdx <= bidIdxMax; bidIdx++)
@@ -512,7 +510,7 @@ namespace BidWhist
 			if (bidButton <= BidType.BookSeven)
 			{
 				// Books three to seven give x of -2 to 2 spacings, centred on the panel.
-				idx = (int)bidButton - 3;
+				idx = (int)bidButton - (int)BidType.BookThree;
 				x = (idx - 2) * Spacing; y = pitch;
 			}
 			else if (bidButton <= BidType.DirNoTrump)

@@ -2352,7 +2352,7 @@ namespace BidWhist
 			if (nextDirBid == BidType.DirNoTrump)
 				bidIntf.SetBids(nextBookBid, dirBid);
 			else
-				bidIntf.SetBids(nextBookBid, dirBid, (BidType)(20 + (int)trumpSuit));
+				bidIntf.SetBids(nextBookBid, dirBid, (BidType)((int)BidType.TrumpDiamond + (int)trumpSuit));
 		}
 
 		private void AISelectForFirstBook(int aiPlayerIdx)
@@ -2413,8 +2413,8 @@ namespace BidWhist
 				else {
 					//We still start when we have the tickets from all the PLAYING players (avoid spectators)
 					int numPlaying = 0;
-					foreach (NetworkGamer gamerTour in networkSession.AllGamers) {
-						if (!IsSpectator(gamerTour)) numPlaying++;
+					foreach (NetworkGamer gamer in networkSession.AllGamers) {
+						if (!IsSpectator(gamer)) numPlaying++;
 					}
 					if (tickets.Count == numPlaying)
 						StartRound(true);

@@ -66,7 +66,7 @@ namespace BidWhist
         /// received. It is null after DrawSprites has turned the profile into a texture, or after
         /// any failure.
         /// </summary>
-        private object temp;
+        private object pendingProfile;
 
         private Vector2 posView, posScreen;
         private Point relPos;
@@ -112,17 +112,17 @@ namespace BidWhist
             {
                 gamertag = gamer.Gamertag;
                 networkGamer = gamer as NetworkGamer;
-                // temp holds the gamer before the request starts, so a callback that completes at
-                // once finds it. If the request cannot be started, temp goes back to null and the
-                // default picture is drawn.
+                // pendingProfile holds the gamer before the request starts, so a callback that
+                // completes at once finds it. If the request cannot be started, pendingProfile goes
+                // back to null and the default picture is drawn.
                 try
                 {
-                    temp = gamer;
+                    pendingProfile = gamer;
                     gamer.BeginGetProfile(OnGamerProfile, null);
                 }
                 catch
                 {
-                    temp = null;
+                    pendingProfile = null;
                 }
             }
 
@@ -156,8 +156,8 @@ namespace BidWhist
                 gamerPictureTex = null;
             }
 
-            if (temp != null)
-                temp = null;
+            if (pendingProfile != null)
+                pendingProfile = null;
         }
         #endregion
 
@@ -193,7 +193,7 @@ namespace BidWhist
 
             // Computed after the insertion so the fan spacing already counts the new card.
             Vector3 toRot = ComputeCardPosAng(i, 0);
-            float t = (withAnim) ? 0.4f : 0; // with/without animation
+            float t = (withAnim) ? ServeCardTime : 0; // with/without animation
             float afterRot = localPlayer ? 0 : 180;
             card.TranslateRotate(toRot.X, toRot.Y, Card.DefaultZ, toRot.Z, afterRot, t);
             card.SetIndexRender(Card.IndexRender10BaseHand + i);
@@ -270,7 +270,7 @@ namespace BidWhist
                 // 29.7, -29.7 and -89.1.
                 float dist = distInBetween * ((cards.Count - 1) * 0.5f - i);
                 Vector2 to = origin + dist * dir;
-                card.TranslateRotate(to.X, to.Y, Card.DefaultZ, afterRot, 0, 0.4f);
+                card.TranslateRotate(to.X, to.Y, Card.DefaultZ, afterRot, 0, RearrangeTime);
                 card.SetIndexRender(Card.IndexRender10BaseHand + i);
                 i++;
             }
@@ -397,75 +397,75 @@ namespace BidWhist
 
         public void DrawSprites(IGraphicsAccess ga, bool isCurrent)
         {
-            Texture2D tex_ = null;
+            Texture2D tex = null;
 
             // The picture texture is built lazily on the drawing side from the profile fetched
             // asynchronously.
             if (gamerPictureTex != null)
             {
-                tex_ = gamerPictureTex;
+                tex = gamerPictureTex;
             }
-            else if (temp != null && temp is GamerProfile)
+            else if (pendingProfile != null && pendingProfile is GamerProfile)
             {
                 try
                 {
-                    GamerProfile profile = temp as GamerProfile;
+                    GamerProfile profile = pendingProfile as GamerProfile;
                     using (System.IO.Stream picture = profile.GetGamerPicture())
                         gamerPictureTex = Texture2D.FromStream(ga.GraphicsDevice, picture);
-                    tex_ = gamerPictureTex;
+                    tex = gamerPictureTex;
                 }
                 catch
                 {
-                    tex_ = AssetsLibrary.GetTexture(AssetsLibrary.Textures.Cat);
+                    tex = AssetsLibrary.GetTexture(AssetsLibrary.Textures.Cat);
                 }
                 // Cleared whether or not loading worked, so a failed picture is not retried every
                 // frame; the default picture is shown instead.
-                temp = null;
+                pendingProfile = null;
             }
-            else tex_ = AssetsLibrary.GetTexture(AssetsLibrary.Textures.Cat);
+            else tex = AssetsLibrary.GetTexture(AssetsLibrary.Textures.Cat);
 
             Vector2 pos = GetLocalPos(PicPos, PicPos);
             Rectangle rect = new Rectangle((int)pos.X, (int)pos.Y, PicSize, PicSize);
-            ga.SpriteBatch.Draw(tex_, rect, tex_.Bounds, Color.White, 0,
-                                new Vector2(tex_.Width / 2, tex_.Height / 2), SpriteEffects.None, 0);
+            ga.SpriteBatch.Draw(tex, rect, tex.Bounds, Color.White, 0,
+                                new Vector2(tex.Width / 2, tex.Height / 2), SpriteEffects.None, 0);
 
             // Side seats turn by ±90°, the bottom seat by 0 and the top seat by 180°, so the panel
             // faces the table centre.
             float up = (relPos.Y < 1) ? relPos.X * MathHelper.PiOver2 : MathHelper.Pi;
 
-            tex_ = AssetsLibrary.GetTexture(AssetsLibrary.Textures.BidPlayerItf);
-            ga.SpriteBatch.Draw(tex_, posScreen, null, Color.White, up, OriginItf, 1, SpriteEffects.None, 0);
+            tex = AssetsLibrary.GetTexture(AssetsLibrary.Textures.BidPlayerItf);
+            ga.SpriteBatch.Draw(tex, posScreen, null, Color.White, up, OriginItf, 1, SpriteEffects.None, 0);
 
             SpriteFont fnt = ga.MainFont;
             Color color = GameScreen.EntryColor;
 
-            Vector2 pos_ = GetBooksWonAndTeamScorePos(true);
-            Useful.DrawStringCentered(ga, numBooksWon.ToString(), fnt, pos_, 0.8f, color);
-            pos_ = GetBooksWonAndTeamScorePos(false);
-            Useful.DrawStringCentered(ga, teamScore.ToString(), fnt, pos_, 0.8f, color);
+            Vector2 textPos = GetBooksWonAndTeamScorePos(true);
+            Useful.DrawStringCentered(ga, numBooksWon.ToString(), fnt, textPos, 0.8f, color);
+            textPos = GetBooksWonAndTeamScorePos(false);
+            Useful.DrawStringCentered(ga, teamScore.ToString(), fnt, textPos, 0.8f, color);
 
-            pos_ = GetTagAndBidPos(true);
+            textPos = GetTagAndBidPos(true);
             Vector2 fntSize = fnt.MeasureString(gamertag);
             // Shrinks long gamertags to fit TagBidWidth. For example, a 200-wide tag is drawn at
             // scale 0.75.
             float maxTagBidWidth = 1;
             if (fntSize.X * maxTagBidWidth > TagBidWidth)
                 maxTagBidWidth = TagBidWidth / fntSize.X;
-            ga.SpriteBatch.DrawString(fnt, gamertag, pos_, color, MathHelper.ToRadians(GetLocalAngle(false)),
+            ga.SpriteBatch.DrawString(fnt, gamertag, textPos, color, MathHelper.ToRadians(GetLocalAngle(false)),
                                         fntSize * 0.5f, maxTagBidWidth, SpriteEffects.None, 0);
 
             // HasLeftSession is checked first so a gamer who left is not queried for talking.
             if (networkGamer != null && !networkGamer.HasLeftSession && networkGamer.IsTalking)
             {
-                tex_ = AssetsLibrary.GetTexture(AssetsLibrary.Textures.Chat_Talking);
-                ga.SpriteBatch.Draw(tex_, GetLocalPosEx(MicPos.X, MicPos.Y), null, new Color(150, 180, 255), 0,
-                                    new Vector2(tex_.Width / 2, tex_.Height / 2), 1, SpriteEffects.None, 0);
+                tex = AssetsLibrary.GetTexture(AssetsLibrary.Textures.Chat_Talking);
+                ga.SpriteBatch.Draw(tex, GetLocalPosEx(MicPos.X, MicPos.Y), null, new Color(150, 180, 255), 0,
+                                    new Vector2(tex.Width / 2, tex.Height / 2), 1, SpriteEffects.None, 0);
             }
 
             if (isCurrent)
             {
-                tex_ = AssetsLibrary.GetTexture(AssetsLibrary.Textures.BidPlayerHighlight);
-                ga.SpriteBatch.Draw(tex_, posScreen, null, Color.White, up, OriginItf, 1, SpriteEffects.None, 0);
+                tex = AssetsLibrary.GetTexture(AssetsLibrary.Textures.BidPlayerHighlight);
+                ga.SpriteBatch.Draw(tex, posScreen, null, Color.White, up, OriginItf, 1, SpriteEffects.None, 0);
             }
 
             if (Abandoned)
@@ -485,24 +485,24 @@ namespace BidWhist
         #endregion
 
         /// <summary>
-        /// Swaps temp from the Gamer to its GamerProfile. A failed completion leaves temp null, so
-        /// the default picture is used.
+        /// Swaps pendingProfile from the Gamer to its GamerProfile. A failed completion leaves
+        /// pendingProfile null, so the default picture is used.
         /// </summary>
         private void OnGamerProfile(IAsyncResult ar)
         {
             if (ar.IsCompleted)
             {
-                Gamer g = temp as Gamer;
+                Gamer g = pendingProfile as Gamer;
                 if (g != null)
                 {
                     try
                     {
                         GamerProfile profile = g.EndGetProfile(ar);
-                        this.temp = profile;
+                        this.pendingProfile = profile;
                     }
                     catch
                     {
-                        temp = null;
+                        pendingProfile = null;
                     }
                 }
             }
@@ -635,7 +635,7 @@ namespace BidWhist
 
                 Card card = cards[i];
                 Vector3 toRot = ComputeCardPosAng(i, 0);
-                card.TranslateRotate(toRot.X, toRot.Y, Card.DefaultZ, toRot.Z, afterRot, 0.4f);
+                card.TranslateRotate(toRot.X, toRot.Y, Card.DefaultZ, toRot.Z, afterRot, RearrangeTime);
                 card.SetIndexRender(Card.IndexRender10BaseHand + i);
             }
         }

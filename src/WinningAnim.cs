@@ -377,18 +377,18 @@ namespace BidWhist
                 pos.Y += 2 * YBidAndOutcomeOffset;
                 // Any suit other than downtown or uptown shows as "None".
                 Useful.DrawStringCentered(ga, String.Format("{0} {1}", (int)bidTricks, ((bidSuit == BidType.DirDowntown) ? Resources.Downtown :
-                    ((bidSuit == BidType.DirUptown) ? Resources.Uptown : "None"))), font, pos, 0.8f, TxtColorDarker);
+                    ((bidSuit == BidType.DirUptown) ? Resources.Uptown : "None"))), font, pos, MessageTextSize, TxtColorDarker);
                 pos.X += (2 * XBidAndOutcomeOffset);
                 
                 if (biddersTeamScoreAdded < 0)
-                    Useful.DrawStringCentered(ga, "SET", font, pos, 0.8f, TxtColorBad);
+                    Useful.DrawStringCentered(ga, "SET", font, pos, MessageTextSize, TxtColorBad);
                 else if (!biddersTeamBoston)
-                    Useful.DrawStringCentered(ga, "Made Bid", font, pos, 0.8f, TxtColorGood);
+                    Useful.DrawStringCentered(ga, "Made Bid", font, pos, MessageTextSize, TxtColorGood);
                 else
-                    Useful.DrawStringCentered(ga, "BOSTON", font, pos, 0.8f, TxtColorGood);
+                    Useful.DrawStringCentered(ga, "BOSTON", font, pos, MessageTextSize, TxtColorGood);
 
                 pos.Y -= 2 * YBidAndOutcomeOffset;
-                Useful.DrawStringCentered(ga, "Outcome:", font, pos, 0.8f, TxtColorDarker);
+                Useful.DrawStringCentered(ga, "Outcome:", font, pos, MessageTextSize, TxtColorDarker);
 
                 for (int c = 1; c <= 2; c++)
                 {
@@ -430,7 +430,7 @@ namespace BidWhist
             SpriteFont font = ga.GameFont;
 
         // Sizes
-            float entryTextSize = DeployRetractSummaryTime;
+            float entryTextSize = 0.6f;
             Color gamertagCol;
 
         // Write team name

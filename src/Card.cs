@@ -634,12 +634,12 @@ namespace BidWhist
         /// </summary>
         static int GetPoints(CardValue cardValue)
         {
-            if ((int)cardValue < 10)
+            if (cardValue < CardValue.Jack)
             {
                 return (int)cardValue + 1;
             }
 
-            if ((int)cardValue > 12)
+            if (cardValue > CardValue.King)
             {
                 return 0;
             }

@@ -81,7 +81,7 @@ namespace BidWhist
 
                 // Start creating a new network session.
                 NetworkSessionProperties sessionProperties = DefineSessionSearchProp();
-                IAsyncResult asyncResult = NetworkSession.BeginCreate(sessionType, gamers, 4, 0, sessionProperties, null, null);
+                IAsyncResult asyncResult = NetworkSession.BeginCreate(sessionType, gamers, NetworkSessionComponent.MaxGamers, 0, sessionProperties, null, null);
 
                 NetworkBusyScreen busyScreen = new NetworkBusyScreen(asyncResult);
                 ScreenManager.AddScreen(busyScreen, ControllingPlayer);

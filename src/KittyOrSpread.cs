@@ -111,14 +111,14 @@ namespace BidWhist
         public int ComputeHighest(BidInterface highestBid)
         {
             // -1 until all four cards of the trick are down.
-            if (cards.Count < 4)
+            if (cards.Count < TotalNumPlayCards)
                 return -1;
             else
             {
                 int cardIdx = ComputeHighestCardIdx(highestBid);
                 // Maps a card index to a seat: a leader in seat 2 with the winning card at index 3
                 // gives seat (3 + 2) % 4 = 1.
-                return (cardIdx + crtCardPosIdx)%4;
+                return (cardIdx + crtCardPosIdx)%TotalNumPlayCards;
             }
         }
 
@@ -132,7 +132,7 @@ namespace BidWhist
             }
             else
             {
-                playerIdx = (cardIdx + crtCardPosIdx)%4;
+                playerIdx = (cardIdx + crtCardPosIdx)%TotalNumPlayCards;
                 return cards[cardIdx];
             }
         }

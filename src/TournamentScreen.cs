@@ -773,7 +773,7 @@ namespace BidWhist
 
                 NetworkSessionProperties prop = DefineLobbySessionProp(gamers[0].Gamertag);
 
-                NetworkSession.BeginCreate(sessionType, gamers, 30, 0, prop,
+                NetworkSession.BeginCreate(sessionType, gamers, TournamentComponent.MaxGamers, 0, prop,
                     OnLobbyCreated, null);
             }
             catch (Exception e)
@@ -852,7 +852,7 @@ namespace BidWhist
 
                 NetworkSessionProperties prop = DefineGameRoomProp();
 
-                IAsyncResult result = NetworkSession.BeginCreate(sessionType, gamers, 4, 0, prop, null, null);
+                IAsyncResult result = NetworkSession.BeginCreate(sessionType, gamers, NetworkSessionComponent.MaxGamers, 0, prop, null, null);
 
                 NetworkBusyScreen networkBusyScreen = new NetworkBusyScreen(result);
 

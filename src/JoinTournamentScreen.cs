@@ -196,7 +196,7 @@ namespace BidWhist
                 int maxNumGamers = session.CurrentGamerCount + session.OpenPublicGamerSlots;
 
                 // Get tournament type
-                int? tournamentTypeVal = prop[2];
+                int? tournamentTypeVal = prop[(int)SessionProp.TournamentType];
                 string tournamentType = "";
                 if (tournamentTypeVal.HasValue)
                     tournamentType = ((SessionTournamentType)tournamentTypeVal.Value).ToString();

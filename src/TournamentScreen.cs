@@ -145,10 +145,10 @@ namespace BidWhist
 
             NetworkSessionProperties props = tournamentSession.SessionProperties;
 
-            Nullable<int> val = props[2];
+            Nullable<int> val = props[(int)SessionProp.TournamentType];
             if (val != null)
                 TournamentComponent.CrtTourType = (SessionTournamentType)val.Value;
-            val = props[3];
+            val = props[(int)SessionProp.TournamentGamers];
             if (val != null)
                 TournamentComponent.CrtTourNumGamersPerRoom = val.Value;
 
@@ -677,20 +677,20 @@ namespace BidWhist
             NetworkSessionProperties prop = new NetworkSessionProperties();
             if (TournamentComponent.IsTournamentOn)
             {
-                prop[0] = (int)NetworkSessionMenu.NowPlaying.TournamentGame;
-                prop[1] = TournamentComponent.CrtTourId;
+                prop[(int)SessionProp.GameMode] = (int)NetworkSessionMenu.NowPlaying.TournamentGame;
+                prop[(int)SessionProp.TournamentId] = TournamentComponent.CrtTourId;
             }
             else
             {
-                prop[0] = (int)NetworkSessionMenu.NowPlaying.TournamentLobby;
+                prop[(int)SessionProp.GameMode] = (int)NetworkSessionMenu.NowPlaying.TournamentLobby;
                 if (initiatorGamertag != null)
                 {
                     int sessionHashKey = System.DateTime.Now.Millisecond;
                     if (sessionHashKey == 0)
                         sessionHashKey = Useful.RandomInt(1, 987654321);
-                    prop[1] = sessionHashKey;
-                    prop[2] = (int)TournamentComponent.CrtTourType;
-                    prop[3] = TournamentComponent.CrtTourNumGamersPerRoom;
+                    prop[(int)SessionProp.TournamentId] = sessionHashKey;
+                    prop[(int)SessionProp.TournamentType] = (int)TournamentComponent.CrtTourType;
+                    prop[(int)SessionProp.TournamentGamers] = TournamentComponent.CrtTourNumGamersPerRoom;
                 }
             }
             return prop;
@@ -699,9 +699,9 @@ namespace BidWhist
         NetworkSessionProperties DefineGameRoomProp()
         {
             NetworkSessionProperties prop = new NetworkSessionProperties();
-            prop[0] = (int)NetworkSessionMenu.NowPlaying.TournamentGameRoom;
-            prop[1] = TournamentComponent.CrtTourId;
-            prop[4] = gameSessionRoomId;
+            prop[(int)SessionProp.GameMode] = (int)NetworkSessionMenu.NowPlaying.TournamentGameRoom;
+            prop[(int)SessionProp.TournamentId] = TournamentComponent.CrtTourId;
+            prop[(int)SessionProp.RoomId] = gameSessionRoomId;
             return prop;
         }
 

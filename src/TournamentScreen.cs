@@ -489,7 +489,7 @@ namespace BidWhist
                             if (tourGamer.CanPlay)
                                 list.AddLast(tourGamer);
                         byte roomId = 10;
-                        TournamentGamer[] roomGamers = new TournamentGamer[30];
+                        TournamentGamer[] roomGamers = new TournamentGamer[TournamentComponent.MaxGamers];
                         int maxGamersPerRoom = TournamentComponent.CrtTourNumGamersPerRoom;
                         while (list.Count > 1)
                         {
